@@ -1,0 +1,14 @@
+using System.Text.Json;
+using PdvHibrido.Core.Activity;
+using PdvHibrido.Core.Repositories;
+
+namespace PdvHibrido.Core.Printing;
+
+/// <summary>
+/// Shelf label settings, read and saved as a whole object.
+/// </summary>
+public interface IShelfLabelSettingsService
+{
+    Task<ShelfLabelSettings> GetAsync(CancellationToken ct = default);
+    Task SaveAsync(ShelfLabelSettings settings, CancellationToken ct = default);
+}
