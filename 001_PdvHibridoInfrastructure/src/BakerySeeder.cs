@@ -17,9 +17,9 @@ public static class BakerySeeder
         if (!await db.StockReasons.AnyAsync(ct))
         {
             db.StockReasons.AddRange(
-                new StockReason { Code = "LOSS", Name = "Perda / quebra", Kind = StockReasonKind.Out, Active = true },
-                new StockReason { Code = "EXPIRED", Name = "Vencido / estragado", Kind = StockReasonKind.Out, Active = true },
-                new StockReason { Code = "INTERNAL", Name = "Consumo interno", Kind = StockReasonKind.Internal, Active = true },
+                new StockReason { Code = "LOSS", Name = "Perda / quebra", Kind = StockReasonKind.Loss, Active = true },
+                new StockReason { Code = "EXPIRED", Name = "Vencido / estragado", Kind = StockReasonKind.Loss, Active = true },
+                new StockReason { Code = "INTERNAL", Name = "Consumo interno", Kind = StockReasonKind.InternalUse, Active = true },
                 new StockReason { Code = "RET_WRONG", Name = "Erro de caixa", Kind = StockReasonKind.Return, Active = true },
                 new StockReason { Code = "RET_EXCHANGE", Name = "Troca", Kind = StockReasonKind.Return, Active = true },
                 new StockReason { Code = "RET_BAD", Name = "Produto estragado (cliente)", Kind = StockReasonKind.Return, Active = true });

@@ -1207,8 +1207,8 @@ CREATE UNIQUE INDEX IF NOT EXISTS ""IX_promotion_products_PromotionId_ProductId"
             db.SystemParameters.Add(new SystemParameters
             {
                 Id = 1,
-                CostUpdateMode = CostUpdateMode.AverageOnPurchase,
-                PricingMode = PricingMode.CostMarkup,
+                CostUpdateMode = CostUpdateMode.WeightedAverage,
+                PricingMode = PricingMode.FixedProductPrice,
                 UpdatedAt = DateTimeOffset.Now
             });
             await db.SaveChangesAsync();

@@ -53,7 +53,7 @@ namespace PdvHibrido.App
             string? supportMessage = null;
             // When the arguments ask for a support code, the app only shows the message and exits;
             // logging, the database and the network are never started.
-            if (PasswordRecoveryCodes.TrySupportMessage(e.Args, DateTimeOffset.UtcNow, ref supportMessage))
+            if (PasswordRecoveryCodes.TrySupportMessage(e.Args, DateTimeOffset.UtcNow, out supportMessage))
             {
                 MessageBox.Show(supportMessage, "Padaria — código de liberação", MessageBoxButton.OK, MessageBoxImage.Information);
                 Shutdown();
@@ -229,7 +229,7 @@ namespace PdvHibrido.App
             if (settings.IsTerminal && settings.ServerBaseUri() == null)
             {
                 MessageBox.Show("O endereco do servidor configurado neste terminal e invalido. A Padaria vai abrir com o banco deste computador; corrija em \"Conexao de rede\" na tela de entrada.", "Padaria", MessageBoxButton.OK, MessageBoxImage.Warning);
-                settings = new NetworkSettings { Mode = NetworkMode.Local, Port = settings.Port };
+                settings = new NetworkSettings { Mode = NetworkMode.Standalone, Port = settings.Port };
             }
             else if (settings.IsServer)
             {

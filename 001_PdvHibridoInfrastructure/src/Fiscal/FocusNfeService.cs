@@ -212,7 +212,7 @@ public sealed class FocusNfeService : IFiscalService
                 // sold inside the 24h window are kept, capped at 50; older ones are never emitted
                 // here.
                 var recent = await db.Sales.AsNoTracking()
-                    .Where(s => s.Id > lastBefore && s.Status == SaleStatus.Completed
+                    .Where(s => s.Id > lastBefore && s.Status == SaleStatus.Finalized
                         && !db.FiscalDocuments.Any(f => f.SaleId == s.Id))
                     .OrderBy(s => s.Id).Select(s => new { s.Id, s.SoldAt }).Take(200).ToListAsync(ct);
                 manual.AddRange(recent.Where(s => s.SoldAt >= floor).Select(s => s.Id).Take(50));

@@ -188,7 +188,7 @@ public sealed class CashRegisterService : ICashRegisterService
         var sales = await db.Sales.AsNoTracking()
             .Include(x => x.Payments)
             .Include(x => x.Items).ThenInclude(i => i.Product)
-            .Where(x => x.CashRegisterId == register.Id && x.Status == SaleStatus.Completed)
+            .Where(x => x.CashRegisterId == register.Id && x.Status == SaleStatus.Finalized)
             .ToListAsync(ct);
 
         var cancelled = await db.Sales.AsNoTracking()
@@ -318,7 +318,7 @@ public sealed class CashRegisterService : ICashRegisterService
 
         var sales = await db.Sales.AsNoTracking()
             .Include(x => x.Payments)
-            .Where(x => x.CashRegisterId == register.Id && x.Status == SaleStatus.Completed)
+            .Where(x => x.CashRegisterId == register.Id && x.Status == SaleStatus.Finalized)
             .ToListAsync(ct);
 
         // O que cada venda paga em dinheiro fica na gaveta; o troco sai dali.

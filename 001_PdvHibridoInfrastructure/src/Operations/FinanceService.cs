@@ -24,7 +24,7 @@ public sealed class FinanceService : IFinanceService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var query = db.Payables.AsNoTracking().Include(x => x.Supplier).AsQueryable();
         if (openOnly)
-            query = query.Where(x => x.Status == FinancialAccountStatus.Open || x.Status == FinancialAccountStatus.Partial);
+            query = query.Where(x => x.Status == FinancialAccountStatus.Pending || x.Status == FinancialAccountStatus.Partial);
 
         // The unfiltered list is capped at the 200 newest accounts by Id. The customer branch
         // below returns all of a customer's accounts with no cap.
@@ -36,7 +36,7 @@ public sealed class FinanceService : IFinanceService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var query = db.Receivables.AsNoTracking().Include(x => x.Customer).AsQueryable();
         if (openOnly)
-            query = query.Where(x => x.Status == FinancialAccountStatus.Open || x.Status == FinancialAccountStatus.Partial);
+            query = query.Where(x => x.Status == FinancialAccountStatus.Pending || x.Status == FinancialAccountStatus.Partial);
 
         if (customerId is { } cid)
         {
@@ -99,7 +99,7 @@ public sealed class FinanceService : IFinanceService
             DueDate = dueDate,
             OriginalAmount = value,
             OpenAmount = value,
-            Status = FinancialAccountStatus.Open,
+            Status = FinancialAccountStatus.Pending,
             ExpectedMethod = method,
             Notes = string.IsNullOrWhiteSpace(notes) ? null : notes.Trim(),
             CreatedAt = now,
@@ -133,7 +133,7 @@ public sealed class FinanceService : IFinanceService
             DueDate = dueDate,
             OriginalAmount = value,
             OpenAmount = value,
-            Status = FinancialAccountStatus.Open,
+            Status = FinancialAccountStatus.Pending,
             ExpectedMethod = method,
             Notes = string.IsNullOrWhiteSpace(notes) ? null : notes.Trim(),
             CreatedAt = now,
@@ -154,7 +154,7 @@ public sealed class FinanceService : IFinanceService
         // because only a zero count is accepted.
         if (entity.Settlements.Count > 0)
             return OpResult.Fail("Conta com baixas registradas nao pode ser cancelada.");
-        if (entity.Status != FinancialAccountStatus.Open)
+        if (entity.Status != FinancialAccountStatus.Pending)
             return OpResult.Fail("Somente contas pendentes podem ser canceladas.");
 
         var now = DateTimeOffset.Now;
@@ -178,7 +178,7 @@ public sealed class FinanceService : IFinanceService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var entity = await db.Receivables.FirstOrDefaultAsync(x => x.Id == id, ct);
         if (entity is null) return OpResult.Fail("Conta a receber nao encontrada.");
-        if (entity.Status == FinancialAccountStatus.Settled)
+        if (entity.Status == FinancialAccountStatus.Paid)
             return OpResult.Fail("Conta ja quitada. Para desfazer, estorne os recebimentos.");
         if (entity.Status == FinancialAccountStatus.Cancelled)
             return OpResult.Fail("Conta ja esta cancelada.");
@@ -274,7 +274,7 @@ public sealed class FinanceService : IFinanceService
         // The status is Open only when the whole original amount is back in the balance. Any
         // smaller balance counts as Partial, even if no other receipt remains.
         entity.Status = entity.OpenAmount >= entity.OriginalAmount
-            ? FinancialAccountStatus.Open
+            ? FinancialAccountStatus.Pending
             : FinancialAccountStatus.Partial;
         entity.UpdatedAt = now;
 
@@ -335,7 +335,7 @@ public sealed class FinanceService : IFinanceService
 
         var entity = await db.Payables.FirstOrDefaultAsync(x => x.Id == id, ct);
         if (entity is null) return OpResult.Fail("Conta a pagar nao encontrada.");
-        if (entity.Status is FinancialAccountStatus.Settled or FinancialAccountStatus.Cancelled)
+        if (entity.Status is FinancialAccountStatus.Paid or FinancialAccountStatus.Cancelled)
             return OpResult.Fail("Esta conta nao permite baixa no status atual.");
         if (value > entity.OpenAmount)
             return OpResult.Fail("Valor da baixa nao pode ser maior que o saldo em aberto.");
@@ -357,7 +357,7 @@ public sealed class FinanceService : IFinanceService
         // Status follows newOpen rather than the clamped value, though the earlier check already
         // keeps newOpen at zero or above.
         entity.OpenAmount = Math.Max(0m, newOpen);
-        entity.Status = newOpen <= 0 ? FinancialAccountStatus.Settled : FinancialAccountStatus.Partial;
+        entity.Status = newOpen <= 0 ? FinancialAccountStatus.Paid : FinancialAccountStatus.Partial;
         entity.UpdatedAt = now;
 
         await db.SaveChangesAsync(ct);
@@ -377,7 +377,7 @@ public sealed class FinanceService : IFinanceService
 
         var entity = await db.Receivables.FirstOrDefaultAsync(x => x.Id == id, ct);
         if (entity is null) return OpResult.Fail("Conta a receber nao encontrada.");
-        if (entity.Status is FinancialAccountStatus.Settled or FinancialAccountStatus.Cancelled)
+        if (entity.Status is FinancialAccountStatus.Paid or FinancialAccountStatus.Cancelled)
             return OpResult.Fail("Esta conta nao permite baixa no status atual.");
         if (value > entity.OpenAmount)
             return OpResult.Fail("Valor da baixa nao pode ser maior que o saldo em aberto.");
@@ -412,7 +412,7 @@ public sealed class FinanceService : IFinanceService
         var value = decimal.Round(request.Amount, 2);
         if (value <= 0) return OpResult.Fail("Informe um valor maior que zero.");
         // O cliente precisa declarar como esta pagando.
-        if (request.Method == PaymentMethod.AndamentoAPagar)
+        if (request.Method == PaymentMethod.OnAccount)
             return OpResult.Fail("Escolha como o cliente esta pagando (dinheiro, PIX, cartao...).");
 
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
@@ -422,7 +422,7 @@ public sealed class FinanceService : IFinanceService
         // primeiro, empate pelo Id.
         var open = await db.Receivables
             .Where(x => x.CustomerId == request.CustomerId &&
-                        (x.Status == Core.Enums.FinancialAccountStatus.Open ||
+                        (x.Status == Core.Enums.FinancialAccountStatus.Pending ||
                          x.Status == Core.Enums.FinancialAccountStatus.Partial))
             .ToListAsync(ct);
 
@@ -501,7 +501,7 @@ public sealed class FinanceService : IFinanceService
         if (source is null) return OpResult.Fail("Conta a receber nao encontrada.");
         // Only Open and Partial accounts can be split, so Settled and Cancelled accounts are never
         // split.
-        if (source.Status is not FinancialAccountStatus.Open and not FinancialAccountStatus.Partial)
+        if (source.Status is not FinancialAccountStatus.Pending and not FinancialAccountStatus.Partial)
             return OpResult.Fail("Somente contas em aberto podem ser desdobradas.");
         if (value > source.OpenAmount)
             return OpResult.Fail($"Valor maior que o saldo em aberto da conta ({source.OpenAmount:C}).");
@@ -535,7 +535,7 @@ public sealed class FinanceService : IFinanceService
             DueDate = dueDate,
             OriginalAmount = value,
             OpenAmount = value,
-            Status = FinancialAccountStatus.Open,
+            Status = FinancialAccountStatus.Pending,
             ExpectedMethod = source.ExpectedMethod,
             Notes = string.IsNullOrWhiteSpace(notes) ? null : notes.Trim(),
             CreatedAt = now,
@@ -556,7 +556,7 @@ public sealed class FinanceService : IFinanceService
         else if (source.OpenAmount <= 0)
         {
             source.OpenAmount = 0;
-            source.Status = FinancialAccountStatus.Settled;
+            source.Status = FinancialAccountStatus.Paid;
         }
         var marker = $"Desdobrado {value:C} para {newNumber} ({target.Nome}) em {now:dd/MM/yyyy HH:mm}.";
         source.Notes = string.IsNullOrWhiteSpace(source.Notes) ? marker : source.Notes + " | " + marker;
@@ -587,7 +587,7 @@ public sealed class FinanceService : IFinanceService
         entity.OpenAmount = newOpen;
         // A settlement always ends as Settled or Partial. It never returns to Open, even though
         // the value is positive.
-        entity.Status = newOpen <= 0 ? FinancialAccountStatus.Settled : FinancialAccountStatus.Partial;
+        entity.Status = newOpen <= 0 ? FinancialAccountStatus.Paid : FinancialAccountStatus.Partial;
         entity.UpdatedAt = now;
     }
 
@@ -629,7 +629,7 @@ public sealed class FinanceService : IFinanceService
         {
             CashRegisterId = register.Id,
             UserId = userId is > 0 ? userId.Value : register.UserId,
-            Type = CashMovementType.ReceivableIn,
+            Type = CashMovementType.ReceivableReceipt,
             Amount = value,
             Description = description,
             ReferenceId = referenceId,
@@ -643,7 +643,7 @@ public sealed class FinanceService : IFinanceService
 
         var openStatuses = new[]
         {
-            FinancialAccountStatus.Open, FinancialAccountStatus.Partial
+            FinancialAccountStatus.Pending, FinancialAccountStatus.Partial
         };
 
         var payables = await db.Payables.AsNoTracking()

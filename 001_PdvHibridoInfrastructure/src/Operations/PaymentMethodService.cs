@@ -118,10 +118,10 @@ public sealed class PaymentMethodService : IPaymentMethodService
         {
             ("Dinheiro", PaymentMethod.Cash),
             ("PIX", PaymentMethod.Pix),
-            ("Cartao de debito", PaymentMethod.Debit),
-            ("Cartao de credito", PaymentMethod.Credit),
+            ("Cartao de debito", PaymentMethod.DebitCard),
+            ("Cartao de credito", PaymentMethod.CreditCard),
             ("Vale refeicao / alimentacao", PaymentMethod.Voucher),
-            ("Fiado", PaymentMethod.Fiado),
+            ("Fiado", PaymentMethod.OnAccount),
             ("Transferencia", PaymentMethod.Transfer)
         };
 

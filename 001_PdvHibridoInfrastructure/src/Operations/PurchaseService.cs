@@ -123,7 +123,7 @@ public sealed class PurchaseService : IPurchaseService
             .FirstOrDefaultAsync(x => x.Id == orderId, ct);
         if (order == null) return OpResult.Fail("Pedido nao encontrado.");
         // Received and Cancelled are final; only Open or Partial orders can change here.
-        if (order.Status is PurchaseOrderStatus.Received or PurchaseOrderStatus.Cancelled)
+        if (order.Status is PurchaseOrderStatus.Finalized or PurchaseOrderStatus.Cancelled)
             return OpResult.Fail("Pedido finalizado ou cancelado nao pode ser alterado.");
         // A partly received order cannot be cancelled, since stock and cost have already changed
         // for it.
@@ -196,7 +196,7 @@ public sealed class PurchaseService : IPurchaseService
             if (order == null) return OpResult.Fail("Pedido de compra nao encontrado.");
             if (order.SupplierId != supplierId)
                 return OpResult.Fail("Fornecedor nao corresponde ao pedido selecionado.");
-            if (order.Status is PurchaseOrderStatus.Received or PurchaseOrderStatus.Cancelled)
+            if (order.Status is PurchaseOrderStatus.Finalized or PurchaseOrderStatus.Cancelled)
                 return OpResult.Fail("Pedido finalizado ou cancelado nao pode receber mercadoria.");
         }
 
@@ -247,7 +247,7 @@ public sealed class PurchaseService : IPurchaseService
                 // Weighted average only when the mode is Average and stock was positive; with zero
                 // or negative stock, or any other mode, the latest cost replaces the old one.
                 // Example: 10 units at 2.00 plus 24 at 2.50 give (20 + 60) / 34 = 2.35.
-                if (costMode == CostUpdateMode.Average && previousStock > 0)
+                if (costMode == CostUpdateMode.WeightedAverage && previousStock > 0)
                     nextCost = decimal.Round((previousStock * previousCost + qty * displayCost) / (previousStock + qty), 2);
                 else
                     nextCost = decimal.Round(displayCost, 2);
@@ -266,7 +266,7 @@ public sealed class PurchaseService : IPurchaseService
                 {
                     ProductId = product.Id,
                     UserId = userId,
-                    MovementType = StockMovementType.Purchase,
+                    MovementType = StockMovementType.PurchaseEntry,
                     Quantity = qty,
                     PreviousStock = previousStock,
                     CurrentStock = currentStock,
@@ -313,7 +313,7 @@ public sealed class PurchaseService : IPurchaseService
             // Every line of the order must be covered for Received; one short line keeps the order
             // Partial, even when this receipt touched none of its items.
             var fullyReceived = order.Items.All(x => x.QuantityReceived >= x.Quantity);
-            order.Status = fullyReceived ? PurchaseOrderStatus.Received : PurchaseOrderStatus.Partial;
+            order.Status = fullyReceived ? PurchaseOrderStatus.Finalized : PurchaseOrderStatus.PartiallyReceived;
             order.UpdatedAt = now;
         }
 

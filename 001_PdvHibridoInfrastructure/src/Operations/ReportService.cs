@@ -102,7 +102,7 @@ public sealed class ReportService : IReportService
         // de data fica em memória, comparando instantes (independente do fuso gravado), com
         // início inclusivo e fim exclusivo.
         var recent = await db.Sales.AsNoTracking()
-            .Where(x => x.Status == SaleStatus.Completed)
+            .Where(x => x.Status == SaleStatus.Finalized)
             .Select(x => new { x.Id, x.SoldAt })
             .ToListAsync(ct);
         // Start is inclusive and end is exclusive. A sale exactly at the next midnight belongs to

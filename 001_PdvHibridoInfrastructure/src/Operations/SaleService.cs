@@ -178,7 +178,7 @@ public sealed class SaleService : ISaleService
 
             var openTotal = (await db.Receivables
                 .Where(x => x.CustomerId == customer.Id
-                    && (x.Status == FinancialAccountStatus.Open || x.Status == FinancialAccountStatus.Overdue))
+                    && (x.Status == FinancialAccountStatus.Pending || x.Status == FinancialAccountStatus.Overdue))
                 .Select(x => x.OpenAmount)
                 .ToListAsync(ct)).Sum();
 
@@ -225,7 +225,7 @@ public sealed class SaleService : ISaleService
             TotalAmount = total,
             PaymentTotal = paymentTotal,
             ChangeAmount = change,
-            Status = SaleStatus.Completed
+            Status = SaleStatus.Finalized
         };
 
         db.Sales.Add(sale);
@@ -322,7 +322,7 @@ public sealed class SaleService : ISaleService
                 DueDate = now.AddDays(termDays),
                 OriginalAmount = onAccount,
                 OpenAmount = onAccount,
-                Status = FinancialAccountStatus.Open,
+                Status = FinancialAccountStatus.Pending,
                 ExpectedMethod = PaymentMethod.OnAccount,
                 Notes = $"Venda {saleNumber}",
                 CreatedAt = now,
@@ -378,7 +378,7 @@ public sealed class SaleService : ISaleService
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
         var reason = await db.StockReasons.FirstOrDefaultAsync(
-            x => x.Id == request.ReasonId && x.Active && x.Kind == StockReasonKind.CustomerReturn, ct);
+            x => x.Id == request.ReasonId && x.Active && x.Kind == StockReasonKind.Return, ct);
         if (reason is null)
         {
             return OpResult.Fail("Motivo de devolucao invalido.");
@@ -389,7 +389,7 @@ public sealed class SaleService : ISaleService
             .Include(x => x.Payments)
             .FirstOrDefaultAsync(x => x.Id == request.SaleId, ct);
 
-        if (sale is null || sale.Status != SaleStatus.Completed)
+        if (sale is null || sale.Status != SaleStatus.Finalized)
         {
             return OpResult.Fail("Venda nao encontrada ou nao finalizada.");
         }
@@ -454,7 +454,7 @@ public sealed class SaleService : ISaleService
         var remaining = refundTotal;
         var fiadoAbated = 0m;
         var receivable = await db.Receivables.FirstOrDefaultAsync(
-            x => x.SaleId == sale.Id && (x.Status == FinancialAccountStatus.Open
+            x => x.SaleId == sale.Id && (x.Status == FinancialAccountStatus.Pending
                 || x.Status == FinancialAccountStatus.Overdue), ct);
 
         if (receivable is not null && remaining > 0)
@@ -583,7 +583,7 @@ public sealed class SaleService : ISaleService
                 {
                     ProductId = product.Id,
                     UserId = request.UserId,
-                    MovementType = StockMovementType.Cancel,
+                    MovementType = StockMovementType.Cancellation,
                     Quantity = item.Quantity,
                     PreviousStock = previous,
                     CurrentStock = current,
@@ -696,7 +696,7 @@ public sealed class SaleService : ISaleService
             return "Esta venda ja foi cancelada.";
         }
 
-        if (sale.Status != SaleStatus.Completed)
+        if (sale.Status != SaleStatus.Finalized)
         {
             return "Apenas vendas finalizadas podem ser canceladas.";
         }

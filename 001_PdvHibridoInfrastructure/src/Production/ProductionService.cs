@@ -222,7 +222,7 @@ public sealed class ProductionService : IProductionService
                 {
                     ProductId = ing.Id,
                     UserId = userId,
-                    MovementType = StockMovementType.ProductionConsume,
+                    MovementType = StockMovementType.ProductionOut,
                     Quantity = needed,
                     PreviousStock = prev,
                     CurrentStock = cur,
@@ -248,7 +248,7 @@ public sealed class ProductionService : IProductionService
             {
                 ProductId = finished.Id,
                 UserId = userId,
-                MovementType = StockMovementType.ProductionOutput,
+                MovementType = StockMovementType.ProductionIn,
                 Quantity = produced,
                 PreviousStock = prev,
                 CurrentStock = cur,

@@ -37,7 +37,7 @@ public sealed class PricingService : IPricingService
 
         // 1) Tabela de preço — apenas no modo TieredPrice, usando a tabela ativa.
         var settings = await db.SystemParameters.AsNoTracking().FirstOrDefaultAsync(x => x.Id == 1, ct);
-        if (settings is not null && settings.PricingMode == PricingMode.TieredPrice)
+        if (settings is not null && settings.PricingMode == PricingMode.PriceTable)
         {
             // The explicitly active table wins; otherwise the first active default table is used;
             // with neither, the product price stays.

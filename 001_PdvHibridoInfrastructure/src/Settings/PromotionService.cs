@@ -52,7 +52,7 @@ public sealed class PromotionService : IPromotionService
         if (input.Value < 0)
             return CatalogActionResult.Fail("Valor invalido.");
         // Only percentages are capped at 100; other kinds just need a value of at least 0.
-        if (input.Kind == PromotionKind.Percentage && input.Value > 100)
+        if (input.Kind == PromotionKind.PercentOff && input.Value > 100)
             return CatalogActionResult.Fail("Percentual maximo e 100.");
         // A product-scoped promotion needs at least one product; the ids themselves are not
         // checked to exist here.

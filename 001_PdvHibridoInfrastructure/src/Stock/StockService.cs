@@ -134,7 +134,7 @@ public sealed class StockService : IStockService
         {
             ProductId = product.Id,
             UserId = userId,
-            MovementType = StockMovementType.SaleDeduction,
+            MovementType = StockMovementType.Sale,
             Quantity = qty,
             PreviousStock = previous,
             CurrentStock = current,

@@ -1,7 +1,5 @@
-using PdvHibrido.Core.Audit;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Enums;
-using PdvHibrido.Core.Repositories;
 using PdvHibrido.Core.Security;
 
 namespace PdvHibrido.Core.Auth;

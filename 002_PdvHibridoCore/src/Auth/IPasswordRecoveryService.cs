@@ -1,5 +1,4 @@
 using PdvHibrido.Core.Enums;
-using PdvHibrido.Core.Repositories;
 using PdvHibrido.Core.Security;
 
 namespace PdvHibrido.Core.Auth;

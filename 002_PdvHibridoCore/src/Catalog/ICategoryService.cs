@@ -1,5 +1,4 @@
 using PdvHibrido.Core.Entities;
-using PdvHibrido.Core.Repositories;
 
 namespace PdvHibrido.Core.Catalog;
 

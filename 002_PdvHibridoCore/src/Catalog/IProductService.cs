@@ -1,7 +1,6 @@
 using PdvHibrido.Core.Auth;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Enums;
-using PdvHibrido.Core.Repositories;
 
 namespace PdvHibrido.Core.Catalog;
 

@@ -22,6 +22,7 @@ public static class EnumLabels
         CashMovementType.Supply => "Suprimento",
         CashMovementType.Closing => "Fechamento",
         CashMovementType.ReceivableReceipt => "Recebimento fiado",
+        CashMovementType.Refund => "Estorno",
         _ => t.ToString()
     };
 
@@ -38,6 +39,7 @@ public static class EnumLabels
         PaymentMethod.Boleto => "Boleto",
         PaymentMethod.OnAccount => "Fiado",
         PaymentMethod.Voucher => "Vale refeicao/alimentacao",
+        PaymentMethod.Other => "Outros",
         _ => m.ToString()
     };
 
@@ -57,6 +59,7 @@ public static class EnumLabels
         FinancialAccountStatus.Partial => "Parcial",
         FinancialAccountStatus.Paid => "Pago",
         FinancialAccountStatus.Cancelled => "Cancelado",
+        FinancialAccountStatus.Overdue => "Vencido",
         _ => s.ToString()
     };
 }

@@ -23,4 +23,6 @@ public enum FinancialAccountStatus
     Paid,
     /// <summary>Cancelada manualmente.</summary>
     Cancelled,
+    /// <summary>Vencida, ainda com valor em aberto.</summary>
+    Overdue,
 }

@@ -16,4 +16,5 @@ public enum PaymentMethod
     /// </summary>
     OnAccount = 6,
     Voucher = 7,
+    Other = 8,
 }

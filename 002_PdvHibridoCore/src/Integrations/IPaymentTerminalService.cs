@@ -1,8 +1,6 @@
 using System.Text.Json;
-using PdvHibrido.Core.Activity;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Operations;
-using PdvHibrido.Core.Repositories;
 using PdvHibrido.Core.Security;
 
 namespace PdvHibrido.Core.Integrations;

@@ -31,15 +31,6 @@ public sealed class MercadoPagoSettings
         : (HasAccessToken ? "****" : string.Empty);
 }
 
-/// <summary>Tipos de cartão que o PagBank processa em D1314 e que o PDV expõe.</summary>
-public enum TerminalCardType
-{
-    Credit,    // D1314.CC — Cartão de Crédito
-    Debit,     // D1314.CP — Cartão de Débito
-    Voucher,   // D1314.RF — Refeição
-    Pix,       // D1314.TP — Pix na própria máquina (QR_PAYMENT)
-}
-
 /// <summary>Resultado de uma cobrança na maquininha.</summary>
 public sealed class TerminalResult
 {

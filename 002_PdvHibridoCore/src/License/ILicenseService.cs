@@ -1,5 +1,4 @@
 using PdvHibrido.Core.Entities;
-using PdvHibrido.Core.Repositories;
 using PdvHibrido.Core.Security;
 
 namespace PdvHibrido.Core.License;

@@ -1,7 +1,5 @@
-using PdvHibrido.Core.Data;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Enums;
-using PdvHibrido.Core.Repositories;
 
 namespace PdvHibrido.Core.Operations;
 

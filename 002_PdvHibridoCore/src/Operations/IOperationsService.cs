@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PdvHibrido.Core.Abstractions;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Enums;
 

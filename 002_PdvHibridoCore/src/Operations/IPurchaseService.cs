@@ -1,7 +1,5 @@
-using PdvHibrido.Core.Data;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Enums;
-using PdvHibrido.Core.Repositories;
 
 namespace PdvHibrido.Core.Operations;
 
@@ -16,7 +14,7 @@ public interface IPurchaseService
 
     /// <summary>Cria pedido de compra com os itens informados.</summary>
     Task<OpResult> CreateOrderAsync(int supplierId, int userId,
-        IReadOnlyList<(int ProductId, decimal Quantity, decimal UnitCost)> items,
+        IReadOnlyList<(int productId, decimal quantity, decimal unitCost)> items,
         string? notes, CancellationToken ct = default);
     Task<OpResult> CancelOrderAsync(int orderId, CancellationToken ct = default);
 
@@ -28,6 +26,6 @@ public interface IPurchaseService
     /// Registra o recebimento de uma nota de entrada, opcionalmente ligada ao pedido <paramref name="purchaseOrderId"/>.
     /// </summary>
     Task<OpResult> CreateReceiptAsync(int supplierId, int userId, int? purchaseOrderId,
-        IReadOnlyList<(int ProductId, decimal Quantity, decimal UnitCost, int? DrawerId)> items,
+        IReadOnlyList<(int productId, decimal quantity, decimal unitCost, int? purchaseOrderItemId)> items,
         string? notes, CancellationToken ct = default);
 }

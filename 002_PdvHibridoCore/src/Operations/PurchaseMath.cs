@@ -52,7 +52,7 @@ public static class PurchaseMath
     /// depend on this set.
     /// </summary>
     public static bool IsOpen(PurchaseOrderStatus status)
-        => status is PurchaseOrderStatus.Open or PurchaseOrderStatus.PartiallyReceived or PurchaseOrderStatus.Confirmed;
+        => status is PurchaseOrderStatus.Open or PurchaseOrderStatus.PartiallyReceived or PurchaseOrderStatus.Sent;
 
     /// <summary>Só pedido aberto sem recebimento algum pode ser cancelado.</summary>
     public static bool CanCancel(PurchaseOrder order)

@@ -21,7 +21,7 @@ public static class SalesAnalytics
         foreach (var payment in sale.Payments)
         {
             var amount = payment.Amount;
-            if (payment.Method == PaymentMethod.Money && changeLeft > 0m)
+            if (payment.Method == PaymentMethod.Cash && changeLeft > 0m)
             {
                 // Change is taken only from cash payments, in the order they were recorded, and
                 // never pushes one below zero. Example: change 15 with cash payments of 10 then 20

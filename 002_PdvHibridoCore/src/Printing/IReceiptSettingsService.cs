@@ -1,6 +1,4 @@
 using System.Text.Json;
-using PdvHibrido.Core.Activity;
-using PdvHibrido.Core.Repositories;
 
 namespace PdvHibrido.Core.Printing;
 

@@ -1,5 +1,4 @@
 using PdvHibrido.Core.Entities;
-using PdvHibrido.Core.Sales;
 
 namespace PdvHibrido.Core.Printing;
 

@@ -21,7 +21,7 @@ public static class CustomerStatementDocument
         // Only open or partly settled debts with a positive open amount count; sorting by due date
         // puts the oldest first in the table.
         var open = receivables
-            .Where(r => r.Status is FinancialAccountStatus.Open or FinancialAccountStatus.PartiallySettled
+            .Where(r => r.Status is FinancialAccountStatus.Pending or FinancialAccountStatus.Partial
                         && r.OpenAmount > 0)
             .OrderBy(r => r.DueDate)
             .ToList();

@@ -21,7 +21,7 @@ public static class PurchaseDocument
 
         document.Blocks.Add(PrintBlocks.Heading(
             OrderTitle(order),
-            order.Status == Core.Enums.PurchaseOrderStatus.Canceled ? "CANCELADO" : null));
+            order.Status == Core.Enums.PurchaseOrderStatus.Cancelled ? "CANCELADO" : null));
 
         var info = new List<(string, string)>
         {
@@ -44,7 +44,7 @@ public static class PurchaseDocument
         {
             i.Product?.InternalCode ?? string.Empty,
             i.Product?.Description ?? $"Produto #{i.ProductId}",
-            (i.Product?.PurchaseUnit ?? Core.Enums.ProductUnitType.Un).ToString(),
+            (i.Product?.PurchaseUnit ?? Core.Enums.ProductUnitType.UN).ToString(),
             PrintBlocks.Qty(i.Quantity),
             PrintBlocks.Money(i.UnitCost),
             PrintBlocks.Money(i.Subtotal)
@@ -99,7 +99,7 @@ public static class PurchaseDocument
         {
             i.Product?.InternalCode ?? string.Empty,
             i.Product?.Description ?? $"Produto #{i.ProductId}",
-            PrintBlocks.Qty(i.Quantity) + " " + (i.Product?.UnitType ?? Core.Enums.ProductUnitType.Un),
+            PrintBlocks.Qty(i.Quantity) + " " + (i.Product?.UnitType ?? Core.Enums.ProductUnitType.UN),
             PrintBlocks.Money(i.UnitCost),
             PrintBlocks.Money(i.PreviousCost),
             PrintBlocks.Money(i.NewCost),

@@ -394,8 +394,8 @@ public partial class ComandasView : UserControl
 
     internal static string KindLabel(ComandaKind kind) => kind switch
     {
-        ComandaKind.Nome => "Nome",
-        ComandaKind.Mesa => "Mesa",
+        ComandaKind.NamedTab => "Nome",
+        ComandaKind.Table => "Mesa",
         _ => "Ficha"
     };
 

@@ -223,7 +223,7 @@ public partial class FiscalView : UserControl
         var row = SelectedRow;
         // Resending is offered only for Pending, Rejected or Error. An authorized or cancelled
         // note cannot be sent again from here.
-        EmitButton.IsEnabled = !_busy && row?.Status is FiscalDocumentStatus.Pending or FiscalDocumentStatus.Rejected or FiscalDocumentStatus.Error;
+        EmitButton.IsEnabled = !_busy && row?.Status is FiscalDocumentStatus.Pending or FiscalDocumentStatus.Rejected or FiscalDocumentStatus.Processing;
         ValidateButton.IsEnabled = !_busy && row != null;
         PrintButton.IsEnabled = !_busy && row?.Status == FiscalDocumentStatus.Authorized;
         // The lookup button needs an Authorized or Cancelled status and a URL. Consult_Click

@@ -158,7 +158,7 @@ public partial class HomeView : UserControl
             // Estoque: produtos que controlam estoque, com quantidade negativa ou no/abaixo do mínimo.
             if (CanSell || CanManage)
             {
-                var tracked = (await _products.ListAsync(onlyActive: true)).Where(p => p.TracksStock).ToList();
+                var tracked = (await _products.ListAsync(activeOnly: true)).Where(p => p.TracksStock).ToList();
                 var negative = tracked.Count(p => p.StockQuantity < 0);
                 // Negative stock is counted apart, so the two counts never overlap; a minimum of
                 // zero means no minimum, so such products are never counted as low.

@@ -37,8 +37,8 @@ public partial class ParametersView : UserControl
 
         PricingModeCombo.ItemsSource = new[]
         {
-            new EnumOption(PricingMode.Fixed, "Preco fixo do produto"),
-            new EnumOption(PricingMode.Table, "Tabela de precos")
+            new EnumOption(PricingMode.FixedProductPrice, "Preco fixo do produto"),
+            new EnumOption(PricingMode.PriceTable, "Tabela de precos")
         };
         PricingModeCombo.DisplayMemberPath = nameof(EnumOption.Label);
         PricingModeCombo.SelectedValuePath = nameof(EnumOption.Value);
@@ -71,8 +71,8 @@ public partial class ParametersView : UserControl
     private void UpdatePriceTableEnabled()
     {
         // No selection is treated as Fixed, which disables the table combo.
-        var pricing = PricingModeCombo.SelectedValue is PricingMode p ? p : PricingMode.Fixed;
-        ActivePriceTableCombo.IsEnabled = pricing == PricingMode.Table;
+        var pricing = PricingModeCombo.SelectedValue is PricingMode p ? p : PricingMode.FixedProductPrice;
+        ActivePriceTableCombo.IsEnabled = pricing == PricingMode.PriceTable;
     }
 
     private async void SaveButton_Click(object sender, RoutedEventArgs e)
@@ -90,7 +90,7 @@ public partial class ParametersView : UserControl
         // Outside Table mode the active table id is saved as null, discarding whatever the combo
         // shows.
         int? activeTableId = null;
-        if (pricingMode == PricingMode.Table)
+        if (pricingMode == PricingMode.PriceTable)
         {
             if (ActivePriceTableCombo.SelectedValue is not int tableId)
             {

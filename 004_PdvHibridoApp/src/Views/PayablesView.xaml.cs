@@ -45,7 +45,7 @@ public partial class PayablesView : UserControl
         OverdueText.Text = dash.OverduePayables.ToString("C");
         SettledMonthText.Text = dash.SettledPayablesMonth.ToString("C");
 
-        var all = await _finance.ListPayablesAsync(includeCanceled: false);
+        var all = await _finance.ListPayablesAsync(openOnly: false);
         _rows.Clear();
         // Open bills come first because false sorts before true. Within each group the earliest
         // due date comes first, so the most urgent bills are on top.
@@ -222,7 +222,7 @@ public partial class PayablesView : UserControl
             // today. A bill due today is not overdue yet.
             var overdue = p.OpenAmount > 0 && p.DueDate.LocalDateTime.Date < DateTime.Today;
             // Written-off counts as settled. This drives the sort order and blocks settling.
-            var settled = p.Status is FinancialAccountStatus.Paid or FinancialAccountStatus.WrittenOff;
+            var settled = p.Status is FinancialAccountStatus.Paid;
             return new AccountRow
             {
                 Id = p.Id,

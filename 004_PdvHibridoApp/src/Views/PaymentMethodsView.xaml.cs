@@ -30,7 +30,7 @@ public partial class PaymentMethodsView : UserControl
 
     private async Task ReloadAsync()
     {
-        _items = await _service.ListAsync(includeInactive: false);
+        _items = await _service.ListAsync(activeOnly: false);
         // The counter is captured by the Select lambda and advances only on active rows, while
         // ToList runs them in list order. Ten active methods get F1–F8, and the last two get "—".
         var shortcut = 0;

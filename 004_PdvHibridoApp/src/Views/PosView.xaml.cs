@@ -1010,7 +1010,7 @@ public partial class PosView : UserControl
     {
         // Pagamento aprovado na maquininha precisa ser estornado na janela de
         // pagamento antes de limpar ou substituir o carrinho.
-        if (!_payments.Any(p => p.CardTransactionNsu is not null))
+        if (!_payments.Any(p => p.TerminalLogId is not null))
             return false;
         ShowMessage(
             "Ha pagamento aprovado na maquininha nesta venda. Abra o pagamento e remova-o (F9) para estornar antes de limpar.",

@@ -26,7 +26,7 @@ public partial class PriceTablesView : UserControl
 
         PricingModeCombo.ItemsSource = new[]
         {
-            new ModeOption(PricingMode.Fixed, "Preco fixo do cadastro"),
+            new ModeOption(PricingMode.FixedProductPrice, "Preco fixo do cadastro"),
             new ModeOption(PricingMode.PriceTable, "Tabela de precos")
         };
         PricingModeCombo.DisplayMemberPath = nameof(ModeOption.Label);

@@ -143,7 +143,7 @@ public partial class PurchasesView : UserControl
                 .Where(o => _statusFilter switch
                 {
                     "open" => PurchaseMath.IsOpen(o.Status),
-                    "done" => o.Status == PurchaseOrderStatus.Received,
+                    "done" => o.Status == PurchaseOrderStatus.Finalized,
                     "cancelled" => o.Status == PurchaseOrderStatus.Cancelled,
                     _ => true
                 })
@@ -431,7 +431,7 @@ public partial class PurchasesView : UserControl
     private static (Brush Bg, Brush Fg) StatusColors(PurchaseOrderStatus status) => status switch
     {
         PurchaseOrderStatus.PartiallyReceived => (Hex("#FFF4E6"), Hex("#D9480F")),
-        PurchaseOrderStatus.Received => (Hex("#EBFBEE"), Hex("#2B8A3E")),
+        PurchaseOrderStatus.Finalized => (Hex("#EBFBEE"), Hex("#2B8A3E")),
         PurchaseOrderStatus.Cancelled => (Hex("#F1F3F5"), Hex("#868E96")),
         _ => (Hex("#E7F5FF"), Hex("#1971C2"))
     };

@@ -140,7 +140,7 @@ public partial class ReceiptLayoutView : UserControl
         {
             PrintMode = Enum.TryParse<ReceiptPrintMode>((ModeBox.SelectedItem as ComboBoxItem)?.Tag as string, out var m)
                 ? m
-                : ReceiptPrintMode.Thermal,
+                : ReceiptPrintMode.Ask,
             PrinterName = (PrinterBox.SelectedItem as ComboBoxItem)?.Tag as string,
             PaperWidthMm = width,
             Columns = ParseInt(ColumnsBox.Text, ReceiptSettings.DefaultColumns(width)),

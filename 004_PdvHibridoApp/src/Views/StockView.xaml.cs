@@ -489,9 +489,8 @@ public partial class StockView : UserControl
             BadgeLabel = StockMovementTypeLabels.ToDisplay(m.MovementType);
             (BadgeBg, BadgeFg) = Group switch
             {
-                StockMovementGroup.Exit => (RedBg, RedFg),
+                StockMovementGroup.Outbound or StockMovementGroup.Loss => (RedBg, RedFg),
                 StockMovementGroup.Adjustment => (AmberBg, AmberFg),
-                StockMovementGroup.Transfer => (BlueBg, BlueFg),
                 _ => (GreenBg, GreenFg)
             };
             // Joins date, user and note with " · ", leaving out the placeholder user and empty

@@ -233,7 +233,7 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
         var reference = NewReference();
         var log = new TerminalTransaction
         {
-            Operation = TerminalOperation.Sale,
+            Operation = TerminalOperation.Charge,
             Amount = decimal.Round(request.Amount, 2),
             CardType = request.CardType,
             Installments = Math.Max(1, request.Installments),
@@ -277,7 +277,7 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
 
         return await LogAsync(new TerminalTransaction
         {
-            Operation = TerminalOperation.GetLastApproved,
+            Operation = TerminalOperation.LastApproved,
             UserId = userId,
             Simulated = settings.Simulation,
         }, result, ct);
@@ -410,7 +410,7 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
             Message = "Simulacao: pagamento aprovado.",
             TransactionCode = "SIM" + now.ToString("yyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture),
             HostNsu = now.ToString("HHmmssfff", System.Globalization.CultureInfo.InvariantCulture),
-            CardBrand = request.CardType == TerminalCardType.Debito ? "MAESTRO" : "MASTERCARD",
+            CardBrand = request.CardType == TerminalCardType.Debit ? "MAESTRO" : "MASTERCARD",
             Bin = "520000",
             Holder = "0000",
             UserReference = reference,

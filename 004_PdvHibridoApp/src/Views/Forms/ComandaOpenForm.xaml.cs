@@ -29,8 +29,8 @@ public partial class ComandaOpenForm: UserControl {
 
         InitializeComponent();
         KindBox.ItemsSource = new[] {
-            new KindOption(ComandaKind.Numbered, "Ficha numerada"),
-            new KindOption(ComandaKind.Named, "Nome do cliente"),
+            new KindOption(ComandaKind.NumberedTicket, "Ficha numerada"),
+            new KindOption(ComandaKind.NamedTab, "Nome do cliente"),
             new KindOption(ComandaKind.Table, "Mesa"),
         };
         KindBox.DisplayMemberPath = "Label";
@@ -56,7 +56,7 @@ public partial class ComandaOpenForm: UserControl {
         if (LabelCaption is null || KindBox.SelectedItem is not KindOption kind)
             return;
         LabelCaption.Text = kind.Kind switch {
-            ComandaKind.Named => "Nome na comanda",
+            ComandaKind.NamedTab => "Nome na comanda",
             ComandaKind.Table => "Mesa",
             _ => "Identificação (opcional)",
         };
@@ -71,9 +71,9 @@ public partial class ComandaOpenForm: UserControl {
         }
 
         // With no selected kind the tab is opened as numbered, which needs no label.
-        var kind = KindBox.SelectedItem is KindOption k ? k.Kind : ComandaKind.Numbered;
+        var kind = KindBox.SelectedItem is KindOption k ? k.Kind : ComandaKind.NumberedTicket;
         // Named and table tabs need a non-blank label; a numbered tab may leave it empty.
-        if (kind != ComandaKind.Numbered && string.IsNullOrWhiteSpace(LabelBox.Text)) {
+        if (kind != ComandaKind.NumberedTicket && string.IsNullOrWhiteSpace(LabelBox.Text)) {
             ShowMessage(kind == ComandaKind.Table ? "Informe a mesa." : "Informe o nome na comanda.", false);
             LabelBox.Focus();
             return;

@@ -189,7 +189,7 @@ public partial class PosCheckoutForm : UserControl
 
     private async Task LoadMethodsAsync()
     {
-        var methods = await _ctx.PaymentMethods.ListAsync(onlyActive: true);
+        var methods = await _ctx.PaymentMethods.ListAsync(activeOnly: true);
         _methods.Clear();
         var buttons = new List<Button>();
         for (var i = 0; i < methods.Count; i++)
@@ -292,7 +292,7 @@ public partial class PosCheckoutForm : UserControl
         // Fiado needs an identified customer, so the picker opens when there is none or it is the
         // final consumer. BeginInvoke lets the selection finish first. IsLoaded skips this for the
         // automatic selection during loading.
-        if (option.Kind == PaymentMethod.Fiado && IsLoaded && (_customer is null || _customer.IsConsumidorFinal))
+        if (option.Kind == PaymentMethod.OnAccount && IsLoaded && (_customer is null || _customer.IsConsumidorFinal))
         {
             Dispatcher.BeginInvoke(async () => await PickCustomerAsync());
         }
@@ -1172,7 +1172,7 @@ public partial class PosCheckoutForm : UserControl
                 _ctx.OnCheckoutSuccess?.Invoke();
 
                 // Sem troco, sem aviso fiscal e sem cupom a oferecer: fecha direto.
-                if (change > 0m || (printMode == ReceiptPrintMode.PromptAfterSale && _soldSaleId is not null) || fiscal?.Success == false)
+                if (change > 0m || (printMode == ReceiptPrintMode.Ask && _soldSaleId is not null) || fiscal?.Success == false)
                 {
                     ShowChange(change, cashReceived, total, printMode, fiscal);
                 }
@@ -1183,7 +1183,7 @@ public partial class PosCheckoutForm : UserControl
 
                 // Printing starts after the overlay decision, so PrintAutomaticallyAsync sees
                 // whether the overlay is open and reports there or in a message box.
-                if (printMode == ReceiptPrintMode.PrintAfterSale && _soldSaleId is not null)
+                if (printMode == ReceiptPrintMode.Always && _soldSaleId is not null)
                 {
                     _ = PrintAutomaticallyAsync(_soldSaleId.Value);
                 }
@@ -1267,11 +1267,11 @@ public partial class PosCheckoutForm : UserControl
         }
 
         // Cupom automatico: a combinacao de modos define a acao sugerida.
-        _printByDefault = printMode == ReceiptPrintMode.PromptAfterSale;
+        _printByDefault = printMode == ReceiptPrintMode.Ask;
         OverlayPrintText.Visibility = Visibility.Collapsed;
         // In PrintAfterSale the receipt is already being printed, so no print button is offered.
         // Manual printing also needs a saved sale.
-        OverlayPrintButton.Visibility = _soldSaleId is not null && printMode != ReceiptPrintMode.PrintAfterSale
+        OverlayPrintButton.Visibility = _soldSaleId is not null && printMode != ReceiptPrintMode.Always
             ? Visibility.Visible
             : Visibility.Collapsed;
         OverlayPrintButton.Style = (Style)FindResource(_printByDefault ? "PrimaryButton" : "SecondaryButton");
@@ -1296,7 +1296,7 @@ public partial class PosCheckoutForm : UserControl
         {
             // If the settings cannot be read, the fallback offers the receipt instead of printing
             // or skipping it.
-            return ReceiptPrintMode.PromptAfterSale;
+            return ReceiptPrintMode.Ask;
         }
     }
 

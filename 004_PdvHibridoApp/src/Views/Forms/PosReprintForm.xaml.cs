@@ -55,7 +55,7 @@ public partial class PosReprintForm : UserControl
     {
         // Only the 150 latest sales are filtered locally. Older receipts can only be found through
         // Enter and FindByNumberAsync.
-        var sales = await _sales.ListAsync(limit: 150);
+        var sales = await _sales.ListAsync(take: 150);
         _recent = sales
             .Select(s => new SaleRow(s))
             .ToList();
@@ -204,7 +204,7 @@ public partial class PosReprintForm : UserControl
         PreviewScroll.Visibility = Visibility.Visible;
         EmptyPreview.Visibility = Visibility.Collapsed;
 
-        var cancelled = sale.Status == SaleStatus.Cancelada;
+        var cancelled = sale.Status == SaleStatus.Cancelled;
         SaleTitle.Text = "Cupom " + sale.SaleNumber;
 
         var meta = new List<string>
@@ -296,7 +296,7 @@ public partial class PosReprintForm : UserControl
             // cancelled. A failed print therefore leaves it ready to retry, and a cleared preview
             // leaves it off.
             PrintButton.IsEnabled = _receipt?.Sale is { } current
-                                    && current.Status != SaleStatus.Cancelada;
+                                    && current.Status != SaleStatus.Cancelled;
         }
     }
 
@@ -337,7 +337,7 @@ public partial class PosReprintForm : UserControl
             Meta = $"{sale.SoldAt.ToLocalTime():dd/MM HH:mm} · {sale.Items.Count} item(ns)"
                    + (_customer.Length > 0 ? " · " + _customer : string.Empty);
             TotalLabel = sale.TotalAmount.ToString("C", Culture);
-            CancelledVisibility = sale.Status == SaleStatus.Cancelada
+            CancelledVisibility = sale.Status == SaleStatus.Cancelled
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }

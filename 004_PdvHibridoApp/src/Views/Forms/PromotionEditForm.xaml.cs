@@ -44,9 +44,9 @@ public partial class PromotionEditForm : UserControl
     {
         KindCombo.ItemsSource = new[]
         {
-            new KindOption(PromotionKind.PercentageDiscount, "Desconto percentual"),
-            new KindOption(PromotionKind.FinalPrice, "Preco final fixo"),
-            new KindOption(PromotionKind.AmountDiscount, "Desconto em R$ por unidade")
+            new KindOption(PromotionKind.PercentOff, "Desconto percentual"),
+            new KindOption(PromotionKind.FixedPrice, "Preco final fixo"),
+            new KindOption(PromotionKind.AmountOff, "Desconto em R$ por unidade")
         };
         KindCombo.DisplayMemberPath = "Label";
         KindCombo.SelectedValuePath = "Value";
@@ -278,8 +278,8 @@ public partial class PromotionEditForm : UserControl
     {
         ValueLabel.Text = CurrentKind() switch
         {
-            PromotionKind.FinalPrice => "Preco final (R$)",
-            PromotionKind.AmountDiscount => "Desconto (R$)",
+            PromotionKind.FixedPrice => "Preco final (R$)",
+            PromotionKind.AmountOff => "Desconto (R$)",
             _ => "Desconto (%)"
         };
     }
@@ -331,7 +331,7 @@ public partial class PromotionEditForm : UserControl
     private PromotionKind CurrentKind()
     {
         // Before a kind is selected, the preview and the label fall back to percentage.
-        return KindCombo.SelectedValue is PromotionKind kind ? kind : PromotionKind.PercentageDiscount;
+        return KindCombo.SelectedValue is PromotionKind kind ? kind : PromotionKind.PercentOff;
     }
 
     private decimal? CurrentValue()
@@ -467,9 +467,9 @@ public partial class PromotionEditForm : UserControl
             // gives 12.00, and 5 off gives 15.00.
             decimal promo = kind switch
             {
-                PromotionKind.PercentageDiscount => CatalogPrice * (1m - (v / 100m)),
-                PromotionKind.FinalPrice => v,
-                PromotionKind.AmountDiscount => CatalogPrice - v,
+                PromotionKind.PercentOff => CatalogPrice * (1m - (v / 100m)),
+                PromotionKind.FixedPrice => v,
+                PromotionKind.AmountOff => CatalogPrice - v,
                 _ => CatalogPrice
             };
             // An amount off larger than the price would go negative. For 3.50 with 5 off, the

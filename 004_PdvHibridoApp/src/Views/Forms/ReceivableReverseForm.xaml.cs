@@ -78,7 +78,7 @@ public partial class ReceivableReverseForm : UserControl
 
         // Cancelling only applies while the account is still open or partly received and something
         // is owed.
-        var canCancel = account.Status is FinancialAccountStatus.Open or FinancialAccountStatus.PartiallyReceived
+        var canCancel = account.Status is FinancialAccountStatus.Pending or FinancialAccountStatus.Partial
             && account.OpenAmount > 0;
         CancelOpenButton.IsEnabled = canCancel;
         CancelOpenButton.Content = canCancel
@@ -94,7 +94,7 @@ public partial class ReceivableReverseForm : UserControl
     {
         var row = SettlementsList.SelectedItem as SettlementRow;
         // Even an active row cannot be reversed when the whole account is in the Reversed status.
-        var canReverse = row is { CanReverse: true } && _account?.Status != FinancialAccountStatus.Reversed;
+        var canReverse = row is { CanReverse: true } && _account?.Status != FinancialAccountStatus.Cancelled;
         ReverseButton.IsEnabled = canReverse;
 
         // The messages are checked in order: no account at all, no receipts, every receipt already

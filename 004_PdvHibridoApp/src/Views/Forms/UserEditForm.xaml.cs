@@ -63,7 +63,7 @@ public partial class UserEditForm
         => RoleBox.SelectedItem is System.Windows.Controls.ComboBoxItem item
            && Enum.TryParse(item.Tag?.ToString(), out UserRole role)
             ? role
-            : UserRole.Operator;
+            : UserRole.Caixa;
 
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
