@@ -62,9 +62,11 @@ public sealed class NetworkServer : IAsyncDisposable
     public static async Task<NetworkServer> StartAsync(IServiceProvider services, NetworkSettings settings,
         bool loopbackOnly = false, string? version = null, CancellationToken ct = default)
     {
+        // Normalized turns port 0 into 5180; 0 is kept so Kestrel can pick a free port.
+        var port = settings.Port;
         settings = settings.Normalized();
         var server = new NetworkServer(services, settings, version ?? PdvHibrido.Core.AppVersion.Current);
-        await server.StartCoreAsync(settings.Port, loopbackOnly, ct);
+        await server.StartCoreAsync(port == 0 ? 0 : settings.Port, loopbackOnly, ct);
         return server;
     }
 

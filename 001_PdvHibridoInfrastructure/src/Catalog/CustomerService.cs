@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using PdvHibrido.Core.Catalog;
 using PdvHibrido.Core.Entities;
+using PdvHibrido.Core.Enums;
 using PdvHibrido.Infrastructure.Persistence;
 
 namespace PdvHibrido.Infrastructure.Catalog;
@@ -137,7 +138,7 @@ public sealed class CustomerService : ICustomerService
         // Only Open and PartiallyPaid receivables count; OpenAmount is the remaining balance, not
         // the original total.
         var receivables = await db.Receivables.AsNoTracking()
-            .Where(x => x.CustomerId == customerId && (x.Status == ReceivableStatus.Open || x.Status == ReceivableStatus.PartiallyPaid))
+            .Where(x => x.CustomerId == customerId && (x.Status == FinancialAccountStatus.Pending || x.Status == FinancialAccountStatus.Partial))
             .Select(x => new { x.OpenAmount, x.DueDate })
             .ToListAsync(cancellationToken);
 

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PdvHibrido.Core.Entities;
+using PdvHibrido.Core.Enums;
 using PdvHibrido.Core.Operations;
 using PdvHibrido.Infrastructure.Persistence;
 
