@@ -22,7 +22,7 @@ public static class KeyNav
 {
     public static readonly DependencyProperty EnterMovesFocusProperty =
         DependencyProperty.RegisterAttached(
-            nameof(EnterMovesFocus), typeof(bool), typeof(KeyNav),
+            "EnterMovesFocus", typeof(bool), typeof(KeyNav),
             new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.Inherits));
 
     /// <summary>
@@ -31,7 +31,7 @@ public static class KeyNav
     /// </summary>
     public static readonly DependencyProperty SearchTargetProperty =
         DependencyProperty.RegisterAttached(
-            nameof(SearchTarget), typeof(UIElement), typeof(KeyNav),
+            "SearchTarget", typeof(UIElement), typeof(KeyNav),
             new PropertyMetadata(null));
 
     // Interno do WPF, mas é o único jeito de saber se algo registrou handlers

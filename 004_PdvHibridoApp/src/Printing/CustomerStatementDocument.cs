@@ -88,7 +88,7 @@ public static class CustomerStatementDocument
                 PrintBlocks.Money(r.OpenAmount),
                 r.DueDate.ToLocalTime().Date < today ? $"Vencida há {(int)(today - r.DueDate.ToLocalTime().Date).TotalDays}d" : "A vencer"
             });
-            document.Blocks.Add(PrintBlocks.ItemsTable(columns, widths, rowsOpen, amountColumn: 4));
+            document.Blocks.Add(PrintBlocks.ItemsTable(columns, widths, rowsOpen, rightFrom: 4));
             document.Blocks.Add(PrintBlocks.Totals(width, ("Total em aberto", PrintBlocks.Money(total), true)));
         }
 
@@ -122,7 +122,7 @@ public static class CustomerStatementDocument
                 EnumLabels.Payment(x.Settlement.Method),
                 PrintBlocks.Money(x.Settlement.Amount)
             });
-            document.Blocks.Add(PrintBlocks.ItemsTable(columns, widths, rowsPay, amountColumn: 4));
+            document.Blocks.Add(PrintBlocks.ItemsTable(columns, widths, rowsPay, rightFrom: 4));
             document.Blocks.Add(PrintBlocks.Totals(width, ("Total pago no período", PrintBlocks.Money(payments.Sum(x => x.Settlement.Amount)), true)));
         }
 

@@ -38,7 +38,7 @@ internal static class PrintBlocks
     };
 
     /// <summary>Título do documento, com um selo (ex.: "CANCELADO") quando cabe.</summary>
-    internal static Paragraph Heading(string title, string? badge)
+    internal static Paragraph Heading(string title, string? badge = null)
     {
         var heading = new Paragraph { Margin = new Thickness(0, 0, 0, 12) };
         heading.Inlines.Add(new Run(title) { FontSize = 16, FontWeight = FontWeights.SemiBold });
@@ -48,7 +48,7 @@ internal static class PrintBlocks
     }
 
     /// <summary>Bloco de informações (par rótulo/valor) alinhado à direita, para pôr na coluna ao lado de um texto longo.</summary>
-    internal static Section InfoBlock(IEnumerable<(string Label, string Value)> info)
+    internal static Section InfoBlock(params IEnumerable<(string Label, string Value)> info)
     {
         var section = new Section();
         foreach (var (label, value) in info)
@@ -110,7 +110,7 @@ internal static class PrintBlocks
     }
 
     /// <summary>Bloco de totais alinhado à direita.</summary>
-    internal static Table Totals(double usable, IEnumerable<(string Label, string Value, bool Strong)> totals)
+    internal static Table Totals(double usable, params IEnumerable<(string Label, string Value, bool Strong)> totals)
     {
         var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 4, 0, 0) };
         // The first column is an empty spacer taking whatever is left after the two fixed columns

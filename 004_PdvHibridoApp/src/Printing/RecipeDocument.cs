@@ -91,10 +91,10 @@ public static class RecipeDocument
             FontSize = 12, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4)
         });
         // Column 3 (Quantidade, zero-based) is printed in bold.
-        doc.Blocks.Add(PrintBlocks.ItemsTable(headers, widths, rows, boldColumn: 3));
+        doc.Blocks.Add(PrintBlocks.ItemsTable(headers, widths, rows, rightFrom: 3));
 
         doc.Blocks.Add(PrintBlocks.Totals(width,
-            show: [($"Custo total da receita", PrintBlocks.Money(recipeCost), true)]));
+            totals: [($"Custo total da receita", PrintBlocks.Money(recipeCost), true)]));
 
         // Modo de preparo: espaço para anotar à mão (e, se houver, o texto da receita).
         doc.Blocks.Add(new Paragraph(new Run("Modo de preparo / observações"))

@@ -288,7 +288,7 @@ public partial class FiscalView : UserControl
         await RunAsync(PrintButton, "Imprimindo...", async () =>
         {
             // allowFiscalReprint is set only here, where the button requires an Authorized row.
-            var result = await _printer.PrintSaleAsync(row.SaleId, allowFiscalReprint: true);
+            var result = await _printer.PrintSaleAsync(row.SaleId, reprint: true);
             ShowMessage(result.Message, result.Success);
         });
     }

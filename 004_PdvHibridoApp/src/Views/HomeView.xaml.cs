@@ -9,13 +9,11 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
-using PdvHibrido.App.Controls;
 using PdvHibrido.Core;
 using PdvHibrido.Core.Auth;
 using PdvHibrido.Core.Catalog;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Operations;
-using PdvHibrido.Core.Preferences;
 using Microsoft.Data.Sqlite;
 using PdvHibrido.Core.Network;
 
@@ -224,9 +222,9 @@ public partial class HomeView : UserControl
         {
             EmbeddedInPage = true
         };
-        // raise: false selects the preset without firing its change event, so the single load
+        // notify: false selects the preset without firing its change event, so the single load
         // happens through the explicit refresh below.
-        panel.Filters.SelectPreset("today", raise: false);
+        panel.Filters.SelectPreset("today", notify: false);
         DashboardHost.Content = panel;
         await panel.RefreshAsync();
     }

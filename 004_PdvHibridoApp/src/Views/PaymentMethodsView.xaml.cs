@@ -44,7 +44,7 @@ public partial class PaymentMethodsView : UserControl
         // New methods go after the highest existing SortOrder. With orders 3 and 7 the default is
         // 8, and with an empty list it is 1.
         var nextOrder = _items.Count == 0 ? 1 : _items.Max(x => x.SortOrder) + 1;
-        var form = new PaymentMethodEditForm(_service, editing: null, defaultSortOrder: nextOrder);
+        var form = new PaymentMethodEditForm(_service, existing: null, nextSortOrder: nextOrder);
         if (EntityFormWindow.ShowFor(this, "Nova forma de pagamento", form, 520, 460) == true)
         {
             await ReloadAsync();

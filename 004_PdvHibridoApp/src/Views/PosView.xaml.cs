@@ -279,7 +279,7 @@ public partial class PosView : UserControl
     {
         // Page keys move ten rows at a time. False means nothing moved, and the caller then leaves
         // the key unhandled.
-        if (!KeyNav.MoveSelection(CartList, key, rowStep: 10))
+        if (!KeyNav.MoveSelection(CartList, key, page: 10))
             return false;
         if (CartList.SelectedItem is CartLine line)
             ShowMessage($"Item selecionado: {line.Description}. + / - alteram a quantidade, Delete remove.", true);
@@ -956,7 +956,7 @@ public partial class PosView : UserControl
                 if (answer == MessageBoxResult.Yes)
                 {
                     ShowMessage("Imprimindo 2a via do cupom...", true);
-                    var result = await _receipts.PrintSaleAsync(last.Id, duplicate: true);
+                    var result = await _receipts.PrintSaleAsync(last.Id, reprint: true);
                     ShowMessage(result.Success
                         ? $"2a via do cupom {last.SaleNumber} enviada para a impressora."
                         : result.Message, result.Success);

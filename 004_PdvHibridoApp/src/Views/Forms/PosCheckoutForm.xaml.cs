@@ -177,7 +177,7 @@ public partial class PosCheckoutForm : UserControl
 
     private async Task PickCustomerAsync()
     {
-        var picked = CustomerPickerForm.Pick(this, _ctx.Customers, allowNone: false);
+        var picked = CustomerPickerForm.Pick(this, _ctx.Customers, excludeConsumidorFinal: true);
         if (picked is not null)
         {
             await SetCustomerAsync(picked);

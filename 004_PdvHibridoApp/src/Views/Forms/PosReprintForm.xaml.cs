@@ -93,7 +93,7 @@ public partial class PosReprintForm : UserControl
     private async void SaleSearchBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Setas ↑/↓ percorrem a lista.
-        if (KeyNav.MoveSelection(SalesList, e.Key, pageSize: 10))
+        if (KeyNav.MoveSelection(SalesList, e.Key, page: 10))
         {
             e.Handled = true;
             return;

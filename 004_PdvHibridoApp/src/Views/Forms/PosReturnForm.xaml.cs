@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using PdvHibrido.App.Input;
-using PdvHibrido.App.Operations;
 using PdvHibrido.Core.Auth;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Enums;

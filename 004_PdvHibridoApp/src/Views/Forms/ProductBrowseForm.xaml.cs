@@ -98,7 +98,7 @@ public partial class ProductBrowseForm : UserControl
         // With a modifier held, arrow and page keys go to the text box rather than moving the list
         // selection.
         if (Keyboard.Modifiers != ModifierKeys.None) return;
-        if (KeyNav.MoveSelection(ItemsList, e.Key, pageSize: 10)) e.Handled = true;
+        if (KeyNav.MoveSelection(ItemsList, e.Key, page: 10)) e.Handled = true;
     }
 
     private void ItemsList_PreviewKeyDown(object sender, KeyEventArgs e)

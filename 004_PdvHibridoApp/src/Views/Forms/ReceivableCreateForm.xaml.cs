@@ -31,7 +31,7 @@ public partial class ReceivableCreateForm : UserControl
     private void CustomerButton_Click(object sender, RoutedEventArgs e)
     {
         // Cliente avulso nao entra aqui: e so abrir a lista.
-        var picked = CustomerPickerForm.Pick(this, _customers, includeWalkIn: false);
+        var picked = CustomerPickerForm.Pick(this, _customers, excludeConsumidorFinal: true);
         if (picked is null)
         {
             return;

@@ -49,7 +49,7 @@ public partial class ReceivableSplitForm : UserControl
     private async void CustomerButton_Click(object sender, RoutedEventArgs e)
     {
         // Unlike creating a receivable, here the walk-in customer can be chosen as the target.
-        var picked = CustomerPickerForm.Pick(this, _customers, includeWalkIn: true);
+        var picked = CustomerPickerForm.Pick(this, _customers, excludeConsumidorFinal: false);
         if (picked is null)
         {
             return;

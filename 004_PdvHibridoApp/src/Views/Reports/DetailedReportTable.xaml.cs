@@ -5,7 +5,6 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using MaterialDesignThemes.Wpf;
 using PdvHibrido.Infrastructure.Persistence;
-using PdvHibrido.Infrastructure.Platform;
 
 namespace PdvHibrido.App.Views.Reports;
 

@@ -27,7 +27,7 @@ public static class ReportCatalog
     /// <summary>
     /// The order of this list is the order the reports appear within each group. Each entry names
     /// its filter kinds and the query that builds it. Only the stock position report sets
-    /// DateFilter to false.
+    /// UsesPeriod to false.
     /// </summary>
     public static IReadOnlyList<ReportDefinition> All { get; } = new List<ReportDefinition>
     {
@@ -77,7 +77,7 @@ public static class ReportCatalog
             MaterialDesignThemes.Wpf.PackIconKind.ChartBoxOutline, ReportFilterKind.Category, SoldVersusStock),
         new(ReportGroup.Purchasing, "Posição de estoque",
             "Estoque atual, mínimo e valor em estoque pelo custo.",
-            MaterialDesignThemes.Wpf.PackIconKind.Warehouse, ReportFilterKind.Category | ReportFilterKind.StockStatus, StockPosition, DateFilter: false)
+            MaterialDesignThemes.Wpf.PackIconKind.Warehouse, ReportFilterKind.Category | ReportFilterKind.StockStatus, StockPosition, UsesPeriod: false)
     };
 
     // ============================== Consultas ==============================

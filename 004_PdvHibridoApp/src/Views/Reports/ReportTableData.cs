@@ -7,7 +7,8 @@ public enum ColumnKind
     Quantity,
     Percent,
     Integer,
-    Date
+    Date,
+    DateTime
 }
 
 /// <summary>Column of a report table, with its own formatting and total.</summary>
@@ -37,7 +38,11 @@ public enum MetricTone
     Neutral,
     Positive,
     Warning,
-    Negative
+    Negative,
+    Good,
+    Bad,
+    Highlight,
+    NegativeValue
 }
 
 /// <summary>Summary indicator shown above a report table.</summary>
