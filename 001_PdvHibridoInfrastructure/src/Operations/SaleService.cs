@@ -178,7 +178,7 @@ public sealed class SaleService : ISaleService
 
             var openTotal = (await db.Receivables
                 .Where(x => x.CustomerId == customer.Id
-                    && (x.Status == FinancialAccountStatus.Pending || x.Status == FinancialAccountStatus.Overdue))
+                    && (x.Status == FinancialAccountStatus.Pending || x.Status == FinancialAccountStatus.Partial))
                 .Select(x => x.OpenAmount)
                 .ToListAsync(ct)).Sum();
 
@@ -455,7 +455,7 @@ public sealed class SaleService : ISaleService
         var fiadoAbated = 0m;
         var receivable = await db.Receivables.FirstOrDefaultAsync(
             x => x.SaleId == sale.Id && (x.Status == FinancialAccountStatus.Pending
-                || x.Status == FinancialAccountStatus.Overdue), ct);
+                || x.Status == FinancialAccountStatus.Partial), ct);
 
         if (receivable is not null && remaining > 0)
         {
@@ -470,7 +470,7 @@ public sealed class SaleService : ISaleService
             }
             else
             {
-                receivable.Status = FinancialAccountStatus.Overdue;
+                receivable.Status = FinancialAccountStatus.Partial;
             }
 
             receivable.UpdatedAt = now;
@@ -485,7 +485,7 @@ public sealed class SaleService : ISaleService
             // Cash refunds are limited to the cash the sale kept (net of change) minus what was
             // already refunded; whatever is left must be refunded elsewhere.
             var refunded = await db.CashMovements
-                .Where(x => x.ReferenceId == sale.Id && x.Type == CashMovementType.Refund)
+                .Where(x => x.ReferenceId == sale.Id && x.Type == CashMovementType.Withdrawal)
                 .Select(x => x.Amount)
                 .ToListAsync(ct);
 
@@ -503,7 +503,7 @@ public sealed class SaleService : ISaleService
                     {
                         CashRegisterId = register.Id,
                         UserId = request.UserId,
-                        Type = CashMovementType.Refund,
+                        Type = CashMovementType.Withdrawal,
                         Amount = cashAmount,
                         Description = $"Devolucao {sale.SaleNumber}",
                         ReferenceId = sale.Id,

@@ -16,5 +16,4 @@ public enum CashMovementType
     /// </summary>
     Closing = 4,        // fechamento (registro informativo)
     ReceivableReceipt = 5, // recebimento de conta a receber
-    Refund = 6,         // estorno de venda cancelada (saída)
 }

@@ -22,7 +22,6 @@ public static class EnumLabels
         CashMovementType.Supply => "Suprimento",
         CashMovementType.Closing => "Fechamento",
         CashMovementType.ReceivableReceipt => "Recebimento fiado",
-        CashMovementType.Refund => "Estorno",
         _ => t.ToString()
     };
 
@@ -59,7 +58,6 @@ public static class EnumLabels
         FinancialAccountStatus.Partial => "Parcial",
         FinancialAccountStatus.Paid => "Pago",
         FinancialAccountStatus.Cancelled => "Cancelado",
-        FinancialAccountStatus.Overdue => "Vencido",
         _ => s.ToString()
     };
 }

@@ -23,6 +23,4 @@ public enum FinancialAccountStatus
     Paid,
     /// <summary>Cancelada manualmente.</summary>
     Cancelled,
-    /// <summary>Vencida, ainda com valor em aberto.</summary>
-    Overdue,
 }

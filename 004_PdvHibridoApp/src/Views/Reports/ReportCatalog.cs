@@ -517,7 +517,7 @@ public static class ReportCatalog
     /// <summary>
     /// Overdue titles are still open for filtering and for the totals.
     /// </summary>
-    internal static bool IsOpen(FinancialAccountStatus st) => st is FinancialAccountStatus.Pending or FinancialAccountStatus.Overdue;
+    internal static bool IsOpen(FinancialAccountStatus st) => st is FinancialAccountStatus.Pending or FinancialAccountStatus.Partial;
 
     /// <summary>
     /// Zero or negative stock takes precedence over the minimum check.
