@@ -1201,8 +1201,8 @@ CREATE UNIQUE INDEX IF NOT EXISTS ""IX_promotion_products_PromotionId_ProductId"
         // missing. Existing settings are never overwritten.
         if (!await db.SystemParameters.AnyAsync(x => x.Id == 1))
         {
-            // Defaults for a new row: average cost on purchase, and prices derived from cost plus
-            // markup. ActivePriceTableId stays null, and ManualProductCode uses the column default
+            // Defaults for a new row: weighted average cost on purchase, and each product's own sale
+            // price. ActivePriceTableId stays null, and ManualProductCode uses the column default
             // of 0.
             db.SystemParameters.Add(new SystemParameters
             {

@@ -35,7 +35,7 @@ public sealed class PricingService : IPricingService
         var basePrice = product.SalePrice;
         var source = "produto";
 
-        // 1) Tabela de preço — apenas no modo TieredPrice, usando a tabela ativa.
+        // 1) Tabela de preço — apenas no modo PriceTable, usando a tabela ativa.
         var settings = await db.SystemParameters.AsNoTracking().FirstOrDefaultAsync(x => x.Id == 1, ct);
         if (settings is not null && settings.PricingMode == PricingMode.PriceTable)
         {
