@@ -8,6 +8,7 @@ using Serilog;
 using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Integrations;
 using PdvHibrido.Core.Operations;
+using PdvHibrido.Infrastructure.Integrations.PagBank;
 using PdvHibrido.Infrastructure.Persistence;
 
 namespace PdvHibrido.Infrastructure.Integrations.MercadoPago;
@@ -446,38 +447,8 @@ public sealed class MercadoPagoPointService : IMercadoPagoPointService
         return result;
     }
 
-    private async Task<TerminalResult> LogAsync(TerminalTransaction log, TerminalResult result)
-    {
-        log.Provider = Provider;
-        log.Success = result.Success;
-        log.ReturnCode = result.ReturnCode;
-        log.Message = Truncate(result.Message, 500);
-        log.TransactionCode = Truncate(result.TransactionCode, 40);
-        log.HostNsu = Truncate(result.HostNsu, 20);
-        log.CardBrand = Truncate(result.CardBrand, 40);
-        log.CardBin = Truncate(result.Bin, 10);
-        log.CardHolder = Truncate(result.Holder, 10);
-        log.TerminalSerial = Truncate(result.TerminalSerial, 70);
-        log.CreatedAt = DateTimeOffset.Now;
-
-        try
-        {
-            // Logged with no cancellation, so a payment already made is recorded even after a
-            // cancel.
-            await using var db = await _dbFactory.CreateDbContextAsync(CancellationToken.None);
-            db.TerminalTransactions.Add(log);
-            await db.SaveChangesAsync(CancellationToken.None);
-            result.LogId = log.Id;
-        }
-        catch (Exception ex)
-        {
-            Log.Error(ex, "Falha ao registrar transacao da maquininha {Code}", result.TransactionCode);
-        }
-
-        Log.Information("MercadoPago {Operation} sucesso={Success} codigo={Code} retorno={Return} valor={Amount}",
-            log.Operation, result.Success, result.TransactionCode, result.ReturnCode, log.Amount);
-        return result;
-    }
+    private Task<TerminalResult> LogAsync(TerminalTransaction log, TerminalResult result)
+        => PagBankTerminalService.LogTransactionAsync(_dbFactory, Provider, log, result);
 
     private async Task<Dictionary<string, string>> ReadAsync(CancellationToken ct)
     {
@@ -572,7 +543,4 @@ public sealed class MercadoPagoPointService : IMercadoPagoPointService
 
     internal static string NewReference() =>
         "MP" + DateTime.Now.ToString("ddHHmmss", CultureInfo.InvariantCulture);
-
-    private static string? Truncate(string? value, int max) =>
-        string.IsNullOrEmpty(value) || value.Length <= max ? value : value[..max];
 }

@@ -432,9 +432,16 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
         return result;
     }
 
-    private async Task<TerminalResult> LogAsync(TerminalTransaction log, TerminalResult result, CancellationToken ct)
+    private Task<TerminalResult> LogAsync(TerminalTransaction log, TerminalResult result, CancellationToken ct)
+        => LogTransactionAsync(_dbFactory, Provider, log, result);
+
+    /// <summary>
+    /// Grava a transação da maquininha no histórico; usado também pelo Mercado Pago.
+    /// </summary>
+    internal static async Task<TerminalResult> LogTransactionAsync(
+        IDbContextFactory<PdvDbContext> dbFactory, string provider, TerminalTransaction log, TerminalResult result)
     {
-        log.Provider = Provider;
+        log.Provider = provider;
         log.Success = result.Success;
         log.ReturnCode = result.ReturnCode;
         // The limits match the lengths the log columns accept; longer text from the terminal is
@@ -453,7 +460,7 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
             // Logging ignores the caller's token so that a payment already made at the terminal is
             // still recorded after a cancellation; a failed insert is only logged, and LogId then
             // stays unset.
-            await using var db = await _dbFactory.CreateDbContextAsync(CancellationToken.None);
+            await using var db = await dbFactory.CreateDbContextAsync(CancellationToken.None);
             db.TerminalTransactions.Add(log);
             await db.SaveChangesAsync(CancellationToken.None);
             // The id is handed back so that LinkToSaleAsync can attach this entry to a sale later
@@ -467,8 +474,8 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
 
         // This line runs even when the database insert failed, so the Serilog output keeps a trace
         // of every operation.
-        Log.Information("PagBank {Operation} sucesso={Success} codigo={Code} retorno={Return} valor={Amount}",
-            log.Operation, result.Success, result.TransactionCode, result.ReturnCode, log.Amount);
+        Log.Information("{Provider} {Operation} sucesso={Success} codigo={Code} retorno={Return} valor={Amount}",
+            provider, log.Operation, result.Success, result.TransactionCode, result.ReturnCode, log.Amount);
         return result;
     }
 
