@@ -88,7 +88,10 @@ public class SellingSettingsTests
         };
         Assert.True((await promotions.SaveAsync(null, Promo("SONHO20", PromotionKind.PercentOff, 20m, today, today.AddDays(7), sonho.Id))).Success);
         Assert.True((await promotions.SaveAsync(null, Promo("BOLO-ANTIGA", PromotionKind.FixedPrice, 10m, today.AddDays(-30), today.AddDays(-1), bolo.Id))).Success);
-        Assert.Equal(2, (await promotions.ListAsync(activeOnly: true)).Count);
+        var listed = await promotions.ListAsync(activeOnly: true);
+        Assert.Equal(2, listed.Count);
+        // PromotionsView counts each promotion's products from the list.
+        Assert.All(listed, p => Assert.Single(p.Products));
 
         var pricing = app.Get<IPricingService>();
         var inForce = await pricing.GetUnitPriceAsync(sonho.Id);

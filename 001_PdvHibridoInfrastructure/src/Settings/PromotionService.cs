@@ -19,7 +19,7 @@ public sealed class PromotionService : IPromotionService
     public async Task<IReadOnlyList<Promotion>> ListAsync(bool activeOnly = false, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        var q = db.Promotions.AsNoTracking().AsQueryable();
+        var q = db.Promotions.AsNoTracking().Include(x => x.Products).AsQueryable();
         if (activeOnly) q = q.Where(x => x.Active);
         // Sorted in memory after loading, newest start first and then highest id, so the order is
         // the same regardless of provider.

@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Packaging;
+using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -25,6 +26,7 @@ public partial class ReportPreviewWindow : Window
     public static ICompanyService CompanyService { get; set; } = null!;
 
     private Func<Task<DocumentPaginator>>? _paginator;
+    private Size _page;
     private IReadOnlyList<ReceiptLine>? _receiptLines;
     private ReceiptSettings? _receiptSettings;
     private XpsDocument? _xps;
@@ -48,6 +50,7 @@ public partial class ReportPreviewWindow : Window
     {
         var window = new ReportPreviewWindow(owner, title, subtitle);
         var page = landscapeA4 ? new Size(A4.Height, A4.Width) : A4;
+        window._page = page;
         var padding = new Thickness(Side, HeaderFooterPaginator.HeaderSpace, Side, HeaderFooterPaginator.FooterSpace);
         window._paginator = async () =>
         {
@@ -148,6 +151,9 @@ public partial class ReportPreviewWindow : Window
 
         if (_paginator is null) return;
         var dialog = new PrintDialog();
+        // A folha da impressora segue a página da visualização: A4, em paisagem ou retrato.
+        dialog.PrintTicket.PageMediaSize = new PageMediaSize(PageMediaSizeName.ISOA4);
+        dialog.PrintTicket.PageOrientation = _page.Width > _page.Height ? PageOrientation.Landscape : PageOrientation.Portrait;
         if (dialog.ShowDialog() != true) return;
         try
         {

@@ -47,9 +47,10 @@ public partial class PayablesView : UserControl
 
         var all = await _finance.ListPayablesAsync(openOnly: false);
         _rows.Clear();
+        // Cancelled bills stay out of this list.
         // Open bills come first because false sorts before true. Within each group the earliest
         // due date comes first, so the most urgent bills are on top.
-        _rows.AddRange(all.Select(AccountRow.FromPayable).OrderBy(r => r.IsSettled).ThenBy(r => r.DueDate));
+        _rows.AddRange(all.Where(p => p.Status != FinancialAccountStatus.Cancelled).Select(AccountRow.FromPayable).OrderBy(r => r.IsSettled).ThenBy(r => r.DueDate));
         ApplyFilter();
     }
 

@@ -89,7 +89,7 @@ public partial class PurchaseDocumentForm : UserControl
     private void ProductBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (ProductBox.SelectedItem is ProductOption option)
-            CostBox.Text = option.Product.CostPrice.ToString("0.00", CultureInfo.CurrentCulture);
+            CostBox.Text = PurchaseMath.SuggestedCost(option.Product).ToString("0.00", CultureInfo.CurrentCulture);
     }
 
     private void AddItem_Click(object sender, RoutedEventArgs e)

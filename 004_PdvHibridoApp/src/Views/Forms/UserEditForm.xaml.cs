@@ -57,7 +57,7 @@ public partial class UserEditForm
     }
 
     /// <summary>
-    /// Falls back to Operator when nothing is selected or a Tag does not parse.
+    /// Falls back to Caixa when nothing is selected or a Tag does not parse.
     /// </summary>
     private UserRole SelectedRole()
         => RoleBox.SelectedItem is System.Windows.Controls.ComboBoxItem item
