@@ -102,11 +102,10 @@ public static class DependencyInjection
         // ---------------------------------------------------------------
         services.AddDbContext<PdvDbContext>((sp, options) =>
         {
-            // The scoped registration builds the same options as the factory, including the shared
-            // auditing interceptor. Changes saved through either path are audited the same way.
+            // EF Core applies every options setup registered for the context, the factory's
+            // included, to both paths; the auditing interceptor is therefore added there only, so
+            // each change is audited once whichever path saved it.
             options.UseSqlite(connectionString);
-            options.AddInterceptors(
-                sp.GetRequiredService<AuditingSaveChangesInterceptor>());
         }, contextLifetime: ServiceLifetime.Scoped,
            optionsLifetime: ServiceLifetime.Scoped);
 

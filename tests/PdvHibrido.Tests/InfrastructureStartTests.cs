@@ -64,21 +64,30 @@ public class InfrastructureStartTests
     }
 
     [Fact]
-    public async Task Permission_admin_changes_what_a_role_may_do()
+    public async Task Permission_admin_changes_what_a_role_may_do_and_a_restart_keeps_it()
     {
-        await using var app = await TestApp.StartAsync();
-        var admin = app.Get<IPermissionAdminService>();
-        var caixa = (await admin.ListRolesAsync()).Single(r => r.Code == UserRoleCodes.Caixa);
-        var before = await admin.GetRolePermissionCodesAsync(caixa.Id);
-        Assert.Contains(PermissionCodes.Sales.Sell, before);
+        var folder = Directory.CreateTempSubdirectory("pdv-test-").FullName;
+        int caixaId;
+        await using (var app = await TestApp.StartAsync(folder: folder))
+        {
+            var admin = app.Get<IPermissionAdminService>();
+            caixaId = (await admin.ListRolesAsync()).Single(r => r.Code == UserRoleCodes.Caixa).Id;
+            var before = await admin.GetRolePermissionCodesAsync(caixaId);
+            Assert.Contains(PermissionCodes.Sales.Sell, before);
 
-        await admin.SetRolePermissionsAsync(caixa.Id, new[] { PermissionCodes.Cash.Withdraw, "nao.existe" });
+            await admin.SetRolePermissionsAsync(caixaId, new[] { PermissionCodes.Cash.Withdraw, "nao.existe" });
 
-        Assert.Equal(new[] { PermissionCodes.Cash.Withdraw }, await admin.GetRolePermissionCodesAsync(caixa.Id));
+            Assert.Equal(new[] { PermissionCodes.Cash.Withdraw }, await admin.GetRolePermissionCodesAsync(caixaId));
+        }
+
+        await using var again = await TestApp.StartAsync(folder: folder);
+        Assert.Equal(new[] { PermissionCodes.Cash.Withdraw }, await again.Get<IPermissionAdminService>().GetRolePermissionCodesAsync(caixaId));
+        await again.Services.DisposeAsync();
+        Directory.Delete(folder, true);
     }
 
     [Fact]
-    public async Task Password_recovery_refuses_a_wrong_unlock_code()
+    public async Task Password_recovery_refuses_a_wrong_unlock_code_and_resets_with_the_right_one()
     {
         await using var app = await TestApp.StartAsync(signIn: false);
         var recovery = app.Get<IPasswordRecoveryService>();
@@ -86,8 +95,14 @@ public class InfrastructureStartTests
         var right = PasswordRecoveryCodes.UnlockCode(machine, DateTimeOffset.UtcNow);
         var wrong = (right[0] == 'A' ? 'B' : 'A') + right[1..];
 
-        Assert.False((await recovery.ResetAdminPasswordAsync(TestApp.AdminEmail, wrong, "nova-senha-1")).Success);
-        Assert.True((await app.LoginAsync(TestApp.AdminEmail, TestApp.AdminPassword)).Success);
+        Assert.False((await recovery.ResetAdminPasswordAsync(TestApp.AdminEmail, wrong, "senha-errada-1")).Success);
+        Assert.True((await recovery.ResetAdminPasswordAsync(TestApp.AdminEmail, right, "nova-senha-1")).Success);
+        Assert.False((await app.LoginAsync(TestApp.AdminEmail, TestApp.AdminPassword)).Success);
+        Assert.True((await app.LoginAsync(TestApp.AdminEmail, "nova-senha-1")).Success);
+
+        await using var db = await app.Get<IDbContextFactory<PdvDbContext>>().CreateDbContextAsync();
+        var reset = await db.AuditLogs.SingleAsync(x => x.Action == "PasswordReset");
+        Assert.Equal((app.UserId.ToString(), null), (reset.EntityId, reset.NewValuesJson));
     }
 
     [Fact]

@@ -179,7 +179,8 @@ public class SellingSettingsTests
         // AuditLogView: the day range, a table and a user.
         var logs = await app.Get<IAuditService>().QueryAsync(
             new DateTimeOffset(DateTime.Today), new DateTimeOffset(DateTime.Today.AddDays(1).AddTicks(-1)), "products", app.UserId, 500);
-        var update = logs.First(x => x.Action == "Update" && x.EntityId == product.Id.ToString());
+        // One row per change, whichever registration made the context.
+        var update = Assert.Single(logs, x => x.Action == "Update" && x.EntityId == product.Id.ToString());
         Assert.Contains("7.25", update.NewValuesJson);
         Assert.Equal(app.UserId, update.UserId);
     }

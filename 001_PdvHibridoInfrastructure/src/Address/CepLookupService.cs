@@ -1,10 +1,12 @@
+using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using PdvHibrido.Core.Address;
 
 namespace PdvHibrido.Infrastructure.Address;
 
 /// <summary>
-/// Consulta de CEP no serviço ViaCEP (<c>GET {BaseAddress}{cep}/json/</c>).
+/// Consulta de CEP no serviço ViaCEP (<c>GET {BaseAddress}{cep}/json/</c>). Os CEPs encontrados
+/// ficam em memória enquanto o serviço vive.
 /// </summary>
 public sealed class CepLookupService : ICepLookupService
 {
@@ -15,11 +17,15 @@ public sealed class CepLookupService : ICepLookupService
     /// <summary>Endereço base do serviço, terminado em "/".</summary>
     public string BaseAddress { get; set; } = DefaultBaseAddress;
 
+    private readonly ConcurrentDictionary<string, CepLookupResult> _found = new();
+
     public async Task<CepLookupResult> LookupAsync(string cep, CancellationToken ct = default)
     {
         var digits = Cep.Digits(cep);
         if (digits.Length != 8)
             return new CepLookupResult { Status = CepLookupStatus.Invalid, Message = "CEP invalido: informe os 8 numeros." };
+        if (_found.TryGetValue(digits, out var cached))
+            return cached;
 
         JsonObject? body;
         try
@@ -51,7 +57,7 @@ public sealed class CepLookupService : ICepLookupService
             Text(body, "localidade"),
             Text(body, "uf").ToUpperInvariant(),
             "ViaCEP");
-        return new CepLookupResult { Status = CepLookupStatus.Found, Address = address, Message = "CEP encontrado." };
+        return _found[digits] = new CepLookupResult { Status = CepLookupStatus.Found, Address = address, Message = "CEP encontrado." };
     }
 
     private static CepLookupResult NotFound() =>

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PdvHibrido.Core.Auth;
+using PdvHibrido.Core.Entities;
 using PdvHibrido.Core.Enums;
 using PdvHibrido.Infrastructure.License;
 using PdvHibrido.Infrastructure.Persistence;
@@ -41,6 +42,18 @@ public sealed class PasswordRecoveryService : IPasswordRecoveryService
 
         user.PasswordHash = BCrypt.Net.BCrypt.HashPassword(newPassword);
         user.UpdatedAt = DateTimeOffset.Now;
+        // Nobody is signed in here, so the auditing interceptor skips this save; the reset is
+        // recorded for the user it reset, without the hash.
+        db.AuditLogs.Add(new AuditLog
+        {
+            UserId = user.Id,
+            UserName = user.Name,
+            OccurredAt = user.UpdatedAt,
+            TableName = "users",
+            EntityId = user.Id.ToString(),
+            Action = "PasswordReset",
+            MachineName = Environment.MachineName,
+        });
         await db.SaveChangesAsync(cancellationToken);
         return LoginResult.Ok(user);
     }

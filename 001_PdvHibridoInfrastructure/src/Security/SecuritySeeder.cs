@@ -39,7 +39,7 @@ public static class SecuritySeeder
 
     /// <summary>
     /// Idempotente: garante os papéis do sistema, o catálogo de permissões, os vínculos papel-permissão padrão
-    /// (adiciona apenas os que faltam), a associação Usuário × Papel e a empresa padrão.
+    /// (só a papéis ainda sem vínculos), a associação Usuário × Papel e a empresa padrão.
     /// </summary>
     public static async Task SeedAsync(PdvDbContext db, CancellationToken cancellationToken = default)
     {
@@ -129,13 +129,14 @@ public static class SecuritySeeder
         // roles fall to the empty case.
         var roles = await db.Roles.Where(x => x.DeletedAt == null).ToListAsync(cancellationToken);
         var permissions = await db.Permissions.Where(x => x.IsActive).ToListAsync(cancellationToken);
-        // Existing links are never removed, so a grant an administrator revoked from a system role
-        // comes back on the next run.
-        var existing = (await db.RolePermissions.ToListAsync(cancellationToken)).Select(x => (x.RoleId, x.PermissionId)).ToHashSet();
+        // Defaults go only to a role with no grants yet; once given, the role's grants are the
+        // administrator's, so a grant revoked from a system role stays revoked.
+        var granted = (await db.RolePermissions.Select(x => x.RoleId).Distinct().ToListAsync(cancellationToken)).ToHashSet();
 
         var now = DateTimeOffset.Now;
         foreach (var role in roles)
         {
+            if (granted.Contains(role.Id)) continue;
             IEnumerable<Permission> toAdd = role.Code.ToUpperInvariant() switch
             {
                 "ADMIN" => permissions,
@@ -145,13 +146,7 @@ public static class SecuritySeeder
             };
 
             foreach (var permission in toAdd)
-            {
-                if (existing.Contains((role.Id, permission.Id))) continue;
                 db.RolePermissions.Add(new RolePermission { RoleId = role.Id, PermissionId = permission.Id, GrantedAt = now });
-                // Recorded here too, so a permission cannot be queued twice for the same role in
-                // one run.
-                existing.Add((role.Id, permission.Id));
-            }
         }
 
         await db.SaveChangesAsync(cancellationToken);
