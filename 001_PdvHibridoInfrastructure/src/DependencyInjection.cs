@@ -1459,9 +1459,9 @@ CREATE INDEX IF NOT EXISTS ""IX_terminal_transactions_SaleId"" ON ""terminal_tra
     /// </summary>
     private static async Task SeedAdminAsync(PdvDbContext db)
     {
-        // The admin is looked up by the fixed e-mail only. If that user's e-mail is changed, the
-        // next startup creates another admin with the default e-mail.
-        var exists = await db.Users.AnyAsync(x => x.Email == "admin@pdv.local");
+        // The default admin is created only when no user with the Admin role exists, so changing
+        // the admin's e-mail does not cause another default admin to be created.
+        var exists = await db.Users.AnyAsync(x => x.Role == Core.Enums.UserRole.Admin || x.Email == "admin@pdv.local");
         if (exists) return;
 
         var now = DateTimeOffset.Now;

@@ -23,9 +23,14 @@ public class InfrastructureStartTests
             Assert.True(await db.SystemParameters.AnyAsync(p => p.Id == 1));
             Assert.True(await db.StockReasons.AnyAsync(r => r.Code == "LOSS"));
             Assert.Equal("22", (await db.AppMeta.SingleAsync(m => m.Key == "schema_version")).Value);
+            // The admin's e-mail is changed, so the restart must not seed another default admin.
+            Assert.True((await first.LoginAsync(TestApp.AdminEmail, TestApp.AdminPassword)).Success);
+            var admin = await db.Users.SingleAsync();
+            Assert.True((await first.Get<IUserAdminService>().UpdateAsync(admin.Id, admin.Name, "dono@padaria.local", UserRole.Admin)).Success);
         }
 
-        await using var second = await TestApp.StartAsync(folder: folder);
+        await using var second = await TestApp.StartAsync(signIn: false, folder: folder);
+        Assert.False((await second.LoginAsync(TestApp.AdminEmail, TestApp.AdminPassword)).Success);
         await using var again = await second.Get<IDbContextFactory<PdvDbContext>>().CreateDbContextAsync();
         Assert.Equal(1, await again.Users.CountAsync());
         Assert.Equal(1, await again.Customers.CountAsync());
