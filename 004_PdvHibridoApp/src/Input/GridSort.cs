@@ -581,8 +581,13 @@ namespace PdvHibrido.App.Input
                             return parsed;
                         }
 
+                        if (AsDate(cleaned).HasValue)
+                        {
+                            return null;
+                        }
+
                         // Rotulos compostos como "12m 5t": le so o numero, nunca soma.
-                        var match = Regex.Match(cleaned, @"^-?\d{1,3}(?:\.\d{3})*(?:,\d+)?|^-?\d+(?:,\d+)?");
+                        var match = Regex.Match(cleaned, @"^-?\d{1,3}(?:\.\d{3})*(?:,\d+)?(?!\d)|^-?\d+(?:,\d+)?");
                         if (match.Success && decimal.TryParse(match.Value, NumberStyles.Number, PtBr, out parsed))
                         {
                             return parsed;
