@@ -243,11 +243,12 @@ public static class CashReportDocument
 
         // O valor em largura fixa mantém todos os números na mesma coluna.
         var table = new Table { CellSpacing = 0 };
-        // The label column never goes below 80, so on a narrow roll with a column under 180 the
-        // two columns together exceed the section width. The value column stays at 100 so that
-        // amounts line up from row to row.
-        table.Columns.Add(new TableColumn { Width = new GridLength(Math.Max(80, width - 100)) });
-        table.Columns.Add(new TableColumn { Width = new GridLength(100) });
+        // On a narrow roll, with a column under 180, both columns shrink in the same 80:100
+        // proportion so together they still fit the section width. Otherwise the value column
+        // stays at 100 so that amounts line up from row to row.
+        var valueWidth = Math.Min(100, width * 100 / 180);
+        table.Columns.Add(new TableColumn { Width = new GridLength(width - valueWidth) });
+        table.Columns.Add(new TableColumn { Width = new GridLength(valueWidth) });
 
         var group = new TableRowGroup();
         foreach (var (label, value, bold, color) in rows)
