@@ -22,6 +22,7 @@ public partial class AuditLogView : UserControl
     private ComboBox? _userCombo;
     private ComboBox? _actionCombo;
     private int _version;
+    private bool _truncated;
 
     public AuditLogView(IAuditService audit, IUserAdminService users)
     {
@@ -109,6 +110,7 @@ public partial class AuditLogView : UserControl
             var to = new DateTimeOffset(Filters.To.AddDays(1).AddTicks(-1));
             var logs = await _audit.QueryAsync(from, to, _tableCombo.SelectedValue as string, _userCombo?.SelectedValue as int?, Limit);
             if (version != _version) return;
+            _truncated = logs.Count >= Limit;
 
             // inclusões/alterações/exclusões: a ação "Delete" do banco compreende a
             // desativação lógica, exibida à parte como "SoftDelete"
@@ -163,8 +165,8 @@ public partial class AuditLogView : UserControl
             Metrics =
             [
                 new ReportMetric("Registros", logs.Count.ToString("N0", ReportFormat.Culture),
-                    logs.Count >= Limit ? MetricTone.Warning : MetricTone.Neutral,
-                    logs.Count >= Limit ? $"Mostrando os {Limit} mais recentes. Reduza o período ou use os filtros." : null),
+                    _truncated ? MetricTone.Warning : MetricTone.Neutral,
+                    _truncated ? $"Mostrando os {Limit} mais recentes. Reduza o período ou use os filtros." : null),
                 new ReportMetric("Usuários", logs.Select(l => l.UserId).Distinct().Count().ToString("N0", ReportFormat.Culture)),
                 new ReportMetric("Exclusões", deletions.ToString("N0", ReportFormat.Culture), deletions > 0 ? MetricTone.NegativeValue : MetricTone.Neutral)
             ]
