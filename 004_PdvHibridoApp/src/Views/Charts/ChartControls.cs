@@ -190,7 +190,7 @@ namespace PdvHibrido.App.Views.Charts
                 var highest = compareCoordinates == null ? point.Y : Math.Min(point.Y, compareCoordinates[_hover].Y);
                 // The tooltip is kept inside the control horizontally and pushed down to 0 when it
                 // would go past the top.
-                var x = Math.Clamp(point.X - width / 2, 0, ActualWidth - width);
+                var x = Math.Clamp(point.X - width / 2, 0, Math.Max(0, ActualWidth - width));
                 var y = Math.Max(0, highest - height - 12);
                 dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(30, 30, 45)), null, new Rect(x, y, width, height), 6, 6);
                 dc.DrawText(date, new Point(x + 10, y + 6));
@@ -399,7 +399,7 @@ namespace PdvHibrido.App.Views.Charts
                 }
             }
             // The hovered bar takes priority over the peak for the text above the bars.
-            var shown = _hover >= 0 ? _hover : peak;
+            var shown = _hover >= 0 && _hover < items.Count ? _hover : peak;
             // A positive value is required. This also means max is positive, so the division below
             // is defined.
             if (shown >= 0 && items[shown].Value > 0)
