@@ -30,7 +30,13 @@ public partial class ComandaImportForm : UserControl
             if (OpenBox.Items.Count > 0) OpenBox.SelectedIndex = 0;
             NumberBox.Focus();
         };
-        OpenBox.SelectionChanged += async (_, _) => await PreviewSelectedAsync();
+        // A comanda picked in the list clears the typed number, so the import takes the one
+        // the preview shows.
+        OpenBox.SelectionChanged += async (_, _) =>
+        {
+            if (OpenBox.IsDropDownOpen || OpenBox.IsKeyboardFocusWithin) NumberBox.Clear();
+            await PreviewSelectedAsync();
+        };
     }
 
     private async void Search_Click(object sender, RoutedEventArgs e) => await PreviewByNumberAsync();
@@ -75,11 +81,13 @@ public partial class ComandaImportForm : UserControl
 
     private async void Import_Click(object sender, RoutedEventArgs e)
     {
-        // A list selection wins over the typed number. The number is looked up only when nothing
-        // is selected.
-        int? id = OpenBox.SelectedValue is int selected ? selected : null;
-        if (id is null && !string.IsNullOrWhiteSpace(NumberBox.Text))
+        // A typed number wins over the list selection. The selection is used only when no number
+        // is typed.
+        int? id = null;
+        if (!string.IsNullOrWhiteSpace(NumberBox.Text))
             id = (await _comandas.FindOpenByNumberAsync(NumberBox.Text))?.Id;
+        else if (OpenBox.SelectedValue is int selected)
+            id = selected;
         if (id is not int comandaId)
         {
             Show("Selecione uma comanda.", false);
