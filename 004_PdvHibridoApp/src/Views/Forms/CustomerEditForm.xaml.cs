@@ -126,27 +126,8 @@ public partial class CustomerEditForm : UserControl
 
     private static bool TryParseDecimal(string? text, out decimal value)
         => (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-            && HasValidGrouping(text!, CultureInfo.CurrentCulture.NumberFormat))
+            && FormInputHelpers.HasValidGrouping(text!, CultureInfo.CurrentCulture.NumberFormat))
            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
-
-    private static bool HasValidGrouping(string text, NumberFormatInfo format)
-    {
-        var separator = format.NumberGroupSeparator;
-        if (separator.Length == 0)
-        {
-            return true;
-        }
-        var integerPart = text.Trim().Split(format.NumberDecimalSeparator)[0];
-        var groups = integerPart.Split(separator);
-        for (var i = 1; i < groups.Length; i++)
-        {
-            if (groups[i].Length != 3)
-            {
-                return false;
-            }
-        }
-        return true;
-    }
 
     private void ShowMessage(string message, bool success)
     {

@@ -10,9 +10,30 @@ internal static class FormInputHelpers
 {
     /// <summary>
     /// Tries the user's culture first, then invariant, so "10,50" and "10.50" both parse on a
-    /// comma-decimal system; NumberStyles.Number rejects currency symbols.
+    /// comma-decimal system; NumberStyles.Number rejects currency symbols. The user's culture is
+    /// taken only where its group separators stand before groups of three digits.
     /// </summary>
     public static bool TryParseDecimal(string text, out decimal value)
-        => decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+        => (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+            && HasValidGrouping(text, CultureInfo.CurrentCulture.NumberFormat))
            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+
+    public static bool HasValidGrouping(string text, NumberFormatInfo format)
+    {
+        var separator = format.NumberGroupSeparator;
+        if (separator.Length == 0)
+        {
+            return true;
+        }
+        var integerPart = text.Trim().Split(format.NumberDecimalSeparator)[0];
+        var groups = integerPart.Split(separator);
+        for (var i = 1; i < groups.Length; i++)
+        {
+            if (groups[i].Length != 3)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
 }
