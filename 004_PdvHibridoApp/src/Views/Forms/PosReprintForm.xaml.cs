@@ -172,18 +172,28 @@ public partial class PosReprintForm : UserControl
     private async Task LoadPreviewAsync(int saleId)
     {
         HideMessage();
+        _receipt = null;
+        PrintButton.IsEnabled = false;
+        SaleReceipt? receipt;
 
         try
         {
             // If the build throws, it is treated the same as a null result, so _receipt never
             // keeps the previous sale's receipt.
-            _receipt = await _receipts.BuildSaleReceiptAsync(saleId, true);
+            receipt = await _receipts.BuildSaleReceiptAsync(saleId, true);
         }
         catch (Exception ex)
         {
             Log.Warning(ex, "Falha ao montar a pre-visualizacao do cupom {SaleId}", saleId);
-            _receipt = null;
+            receipt = null;
         }
+
+        if (SalesList.SelectedItem is not SaleRow selected || selected.Id != saleId)
+        {
+            return;
+        }
+
+        _receipt = receipt;
 
         if (_receipt is null)
         {
