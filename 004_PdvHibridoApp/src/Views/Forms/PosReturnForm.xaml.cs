@@ -423,10 +423,19 @@ public partial class PosReturnForm : UserControl
         }
         catch (Exception ex)
         {
-            // If the note cannot be looked up, the failure is logged and the cancel goes on as if
-            // no note existed.
+            // If the note cannot be looked up, the failure is logged and the operator decides
+            // whether the cancel goes on.
             Serilog.Log.Warning(ex, "Falha ao consultar a NFC-e da venda {SaleId}", saleId);
-            return string.Empty;
+            var proceed = MessageBox.Show(Window.GetWindow(this),
+                $"Nao foi possivel consultar a NFC-e da venda:\n{ex.Message}\n\n" +
+                "Cancelar a venda no sistema mesmo assim? Se houver nota autorizada, ela continua valida na SEFAZ.",
+                "NFC-e nao consultada", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+            if (proceed != MessageBoxResult.Yes)
+            {
+                ShowMessage("Nao foi possivel consultar a NFC-e da venda.", false);
+                return null;
+            }
+            return " Atencao: a NFC-e nao foi consultada; verifique se continua valida na SEFAZ.";
         }
 
         // With no note, or a note already cancelled, there is nothing to send to SEFAZ.
