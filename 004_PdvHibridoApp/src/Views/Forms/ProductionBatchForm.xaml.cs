@@ -248,6 +248,7 @@ public partial class ProductionBatchForm : UserControl
 
         _busy = true;
         ProduceButton.IsEnabled = false;
+        string? failure = null;
         try
         {
             var result = await _production.RunBatchAsync(new ProductionRequest
@@ -261,7 +262,7 @@ public partial class ProductionBatchForm : UserControl
 
             if (!result.Success)
             {
-                ShowMessage(result.Message, false);
+                failure = result.Message;
                 return;
             }
 
@@ -280,6 +281,7 @@ public partial class ProductionBatchForm : UserControl
             // Refresh recomputes the button's enabled state, so it becomes usable again after a
             // failed result or an exception.
             Refresh();
+            if (failure is not null) ShowMessage(failure, false);
         }
     }
 
