@@ -643,15 +643,15 @@ public partial class PosView : UserControl
         if (quantity <= 0)
             quantity = 1;
         // O preco considera a quantidade digitada (5*item define o preco do lote).
-        var quote = await _pricing.GetUnitPriceAsync(product.Id, quantity);
         // Lines are merged only for products not sold by weight. Each weighed item always gets a
         // line of its own.
         var existing = _cart.FirstOrDefault(x => x.ProductId == product.Id && !product.SoldByWeight);
+        var quote = await _pricing.GetUnitPriceAsync(product.Id,
+            existing is null ? quantity : decimal.Round(existing.Quantity + quantity, 3));
         if (existing is not null)
         {
             existing.Quantity = decimal.Round(existing.Quantity + quantity, 3);
-            // On a merge the unit price is replaced by the quote for the quantity just added, not
-            // for the merged total.
+            // On a merge the unit price is replaced by the quote for the merged total.
             existing.UnitPrice = quote.UnitPrice;
             CartList.Items.Refresh();
         }
@@ -748,6 +748,8 @@ public partial class PosView : UserControl
         _linkedComandaId = null;
         _pendingDiscount = 0;
         _pendingCustomerId = null;
+        _discountOverrideGranted = false;
+        _creditOverrideGranted = false;
         ComandaHintText.Visibility = Visibility.Collapsed;
         RefreshTotals();
         ShowMessage("Carrinho limpo.", true);
