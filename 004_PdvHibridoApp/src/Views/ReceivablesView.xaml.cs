@@ -286,7 +286,8 @@ public partial class ReceivablesView : UserControl
         {
             // Overdue compares local calendar dates only, so an account due today is not overdue
             // until tomorrow; a zero open amount is never overdue whatever its date.
-            var isOverdue = r.OpenAmount > 0m && r.DueDate.LocalDateTime.Date < DateTime.Today;
+            var isOverdue = r.OpenAmount > 0m && r.Status != FinancialAccountStatus.Cancelled
+                && r.DueDate.LocalDateTime.Date < DateTime.Today;
             // Cancelled counts as settled along with Paid, so cancelled accounts sort with the
             // paid ones and can never be settled even if an open amount remains.
             var settled = r.Status is FinancialAccountStatus.Paid or FinancialAccountStatus.Cancelled;
