@@ -64,6 +64,7 @@ public partial class DetailedReportTable : System.Windows.Controls.UserControl
         EmptyText.Text = text;
         ClearFiltersButton.Visibility = Visibility.Collapsed;
         EmptyIcon.Kind = PackIconKind.InformationOutline;
+        RenderPage();
     }
 
     public void ShowData(ReportTableData data)
