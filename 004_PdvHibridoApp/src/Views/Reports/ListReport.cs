@@ -452,8 +452,9 @@ public static class ListReport
             return false;
         }
         // The sign is read before the symbols are stripped. Both "-R$ 230,25" and "(R$ 230,25)"
-        // give -230.25. A sign placed after "R$" is removed without being counted.
-        var negative = t.StartsWith('-') || t.StartsWith('(');
+        // give -230.25. A sign placed right after "R$" is counted as well.
+        var negative = t.StartsWith('-') || t.StartsWith('(')
+            || t.Replace("R$", string.Empty).TrimStart().StartsWith('-');
         t = t.Replace("R$", string.Empty).Replace("-", string.Empty).Replace("+", string.Empty)
             .Replace("(", string.Empty).Replace(")", string.Empty).Trim();
         if (!decimal.TryParse(t, System.Globalization.NumberStyles.Number, PtBr, out value))
