@@ -125,8 +125,7 @@ public sealed class ComandaService : IComandaService
         if (product is null)
             return OpResult.Fail("Produto nao encontrado ou nao vendavel.");
 
-        // The price is quoted for this quantity only, even when it is merged into an existing line
-        // below.
+        // The price is quoted for this quantity; a merge below quotes the merged total again.
         var quote = await _pricing.GetUnitPriceAsync(productId, quantity, ct);
         // Quantities are kept to three decimals, which is enough for weighed goods in kilograms.
         quantity = decimal.Round(quantity, 3);
@@ -139,9 +138,8 @@ public sealed class ComandaService : IComandaService
             if (existing is not null)
             {
                 existing.Quantity = decimal.Round(existing.Quantity + quantity, 3);
-                // The whole merged line is repriced at the latest quote, including units added
-                // earlier.
-                existing.UnitPrice = quote.UnitPrice;
+                // The whole merged line is repriced at the quote for the merged total.
+                existing.UnitPrice = (await _pricing.GetUnitPriceAsync(productId, existing.Quantity, ct)).UnitPrice;
                 await db.SaveChangesAsync(ct);
                 return OpResult.Ok("Item atualizado na comanda.");
             }
