@@ -477,12 +477,14 @@ public partial class ProductEditForm : UserControl
 
     /// <summary>
     /// The current culture is tried first and the invariant culture second. Under a comma-decimal
-    /// culture, "1,5" therefore parses as 1.5.
+    /// culture, "1,5" therefore parses as 1.5, and "10.50", whose "." stands before no group of
+    /// three digits, falls to the invariant culture as 10.50.
     /// </summary>
     private static bool TryParseDecimal(string? text, out decimal value)
     {
-        return decimal.TryParse(text, System.Globalization.NumberStyles.Number,
+        return (decimal.TryParse(text, System.Globalization.NumberStyles.Number,
                    System.Globalization.CultureInfo.CurrentCulture, out value)
+                && FormInputHelpers.HasValidGrouping(text!, System.Globalization.CultureInfo.CurrentCulture.NumberFormat))
                || decimal.TryParse(text, System.Globalization.NumberStyles.Number,
                    System.Globalization.CultureInfo.InvariantCulture, out value);
     }
