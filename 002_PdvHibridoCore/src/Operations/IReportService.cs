@@ -1,34 +1,32 @@
 using PdvHibrido.Core.Entities;
+using PdvHibrido.Core.Enums;
 
 namespace PdvHibrido.Core.Operations;
 
-public sealed record SeriesPoint(DateTime Bucket, string Label, decimal Value);
-
-public sealed record NamedValue(string Name, decimal Value, decimal Secondary = 0);
-
-/// <summary>Indicador de resultado com o período anterior equivalente e a tendência do atual.</summary>
-public sealed record KpiValue(decimal Current, decimal Previous, IReadOnlyList<decimal> Trend)
+/// <summary>
+/// Read-only reports; period bounds use DateTimeOffset, except the detailed and dashboard reports,
+/// which use DateTime.
+/// </summary>
+public interface IReportService
 {
-    /// <summary>Variação percentual frente ao período anterior; nulo quando não há base de comparação.</summary>
-    public decimal? ChangePercent => Previous == 0 ? null : decimal.Round(((Current - Previous) / Math.Abs(Previous)) * 100, 1);
-}
-
-public sealed class SaleBreakdown
-{
-    public decimal Subtotal { get; init; }
-    public decimal Discount { get; init; }
-    public decimal Total { get; init; }
-    public decimal Change { get; init; }
-    public decimal Cost { get; init; }
-    public decimal Fees { get; init; }
+    Task<ReportSummary> GetSummaryAsync(CancellationToken ct = default);
+    Task<IReadOnlyList<Sale>> SalesOfDayAsync(DateTimeOffset day, CancellationToken ct = default);
+    Task<IReadOnlyList<Sale>> SalesPeriodAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct = default);
     /// <summary>
-    /// These are based on Total, after the discount, not on Subtotal.
+    /// top limits the ranking to the 50 best-selling products by default.
     /// </summary>
-    public decimal GrossProfit => Total - Cost;
-    public decimal NetProfit => Total - Cost - Fees;
+    Task<IReadOnlyList<ProductSoldRow>> ProductsSoldAsync(DateTimeOffset from, DateTimeOffset to, int top = 50, CancellationToken ct = default);
     /// <summary>
-    /// Rounded to one decimal place, while MarginReport rounds to two.
+    /// Null dates leave the period of cash closings unbounded.
     /// </summary>
-    public decimal NetMarginPercent => Total > 0 ? decimal.Round(NetProfit / Total * 100, 1) : 0;
-    public IReadOnlyList<SaleBreakdownLine> Lines { get; init; } = [];
+    Task<IReadOnlyList<CashSummary>> CashClosingsAsync(DateTimeOffset? from, DateTimeOffset? to, CancellationToken ct = default);
+    Task<IReadOnlyList<PurchaseOrder>> PurchasesPeriodAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct = default);
+    Task<IReadOnlyList<GoodsReceipt>> ReceiptsPeriodAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct = default);
+    /// <summary>
+    /// Margin relies on product cost, which CostUpdateMode updates on each goods receipt.
+    /// </summary>
+    Task<MarginReport> MarginAsync(DateTimeOffset from, DateTimeOffset to, CancellationToken ct = default);
+    Task<IReadOnlyList<Sale>> SalesDetailedAsync(DateTime from, DateTime to, CancellationToken ct = default);
+    Task<DashboardReport> DashboardAsync(DateTime from, DateTime to, CancellationToken ct = default);
+    Task<IReadOnlyList<Product>> StockPositionAsync(CancellationToken ct = default);
 }
