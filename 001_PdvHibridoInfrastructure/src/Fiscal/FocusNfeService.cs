@@ -357,7 +357,7 @@ public sealed class FocusNfeService : IFiscalService
             // Status 0 means there was no HTTP response. Auth errors and 5xx stay pending so a
             // later token change or retry can send them; any other status is treated as final
             // rejection.
-            if (response.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden || (int)response.Status >= 500 || (int)response.Status == 0)
+            if (response.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden || (int)response.Status >= 500 || response.Status == 0)
             {
                 document.Status = FiscalDocumentStatus.Pending;
                 document.Message = Truncate(ApiError(response), 1000);
@@ -762,7 +762,7 @@ public sealed class FocusNfeService : IFiscalService
         if (tecnico is { Count: > 0 })
             message = string.Join("; ", new[] { message }.Concat(tecnico).Where(x => !string.IsNullOrWhiteSpace(x)));
         // Status 0 never comes from a real response; it is shown as no connection.
-        var status = (int)response.Status == 0 ? "sem conexao" : $"HTTP {(int)response.Status}";
+        var status = response.Status == 0 ? "sem conexao" : $"HTTP {(int)response.Status}";
         if (string.IsNullOrWhiteSpace(message))
         {
             var raw = response.Raw.Length;

@@ -250,7 +250,7 @@ public sealed class ReportService : IReportService
         var start = from ?? DateTimeOffset.MinValue;
         // The value from this line is overwritten whenever to is given. MaxValue only applies when
         // to is null, and then every later closing is included.
-        var end = to as DateTimeOffset? ?? DateTimeOffset.MaxValue;
+        var end = to ?? DateTimeOffset.MaxValue;
         if (to is not null) end = EndOfDay(to.Value);
 
         await using var db = await _dbFactory.CreateDbContextAsync(ct);

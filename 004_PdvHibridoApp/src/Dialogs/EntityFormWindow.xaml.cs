@@ -17,7 +17,7 @@ public partial class EntityFormWindow : Window
     private const double ShadowSize = 18;
 
     /// <summary>Margem do DropShadow da .xaml.</summary>
-    public static Thickness ShadowMargin { get; } = new(18);
+    public static Thickness ShadowMargin { get; } = new(ShadowSize);
 
     public EntityFormWindow(string title, FrameworkElement body, double width = 560, double height = 620)
     {

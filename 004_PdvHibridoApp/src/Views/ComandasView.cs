@@ -377,8 +377,7 @@ public partial class ComandasView : UserControl
         var auth = new SupervisorAuthWindow(_auth, permissionCode, reason) { Owner = owner };
         // Only an explicit true from the dialog counts as approval; closing it returns false or
         // null.
-        var ok = auth.ShowDialog() == true;
-        return ok;
+        return auth.ShowDialog() == true;
     }
 
     private void ShowMessage(string message, bool success)

@@ -127,9 +127,8 @@ internal static class PlugPagNative
     public static int Configure(string comPort, string appName, string appVersion)
     {
         // The return code of InitBTConnection is ignored; only SetVersionName's code is returned.
-        InitBTConnection(Fixed(comPort, 9));
-        var version = SetVersionName(Fixed(appName, AppNameLen), Fixed(appVersion, AppVersionLen));
-        return version;
+        InitBTConnection(Fixed(comPort, ComPortLen));
+        return SetVersionName(Fixed(appName, AppNameLen), Fixed(appVersion, AppVersionLen));
     }
 
     public static (int ReturnCode, NativeResult Result) Pay(

@@ -97,7 +97,7 @@ public static class ListReport
             .ToList();
 
         // Valores lidos pelos bindings de cada item.
-        var items = ((ItemsControl)list).Items.Cast<object>().ToList();
+        var items = list.Items.Cast<object>().ToList();
         // Row count and order follow the list's Items, so the report reflects the view's current
         // sort and filter.
         var rows = items
