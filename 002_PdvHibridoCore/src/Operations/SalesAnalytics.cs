@@ -98,7 +98,7 @@ public static class SalesAnalytics
     }
 
     /// <summary>
-    /// Margem do mix vendido (Fase 7). Sem categoria, o "lucro bruto dos produtos vendidos"
+    /// Margem do mix vendido. Sem categoria, o "lucro bruto dos produtos vendidos"
     /// é fiel: soma de itens menos custo unitário atual menos taxas de cartão — as taxas ali
     /// gastas viram despesa real, pela mesma regra do fechamento de caixa. Com categoria,
     /// como o pagamento é da venda e não do item, as taxas entram rateadas pela fração do
@@ -143,7 +143,7 @@ public static class SalesAnalytics
     }
 
     /// <summary>
-    /// Detalhamento de uma venda para a segunda tela do histórico (Fase 4): cada item com a
+    /// Detalhamento de uma venda para a segunda tela do histórico: cada item com a
     /// sua margem real e o mesmo resumo totais→pagamentos→troco da tela do caixa. Custo
     /// unitário é o vigente do produto (CostPrice), fórmula única de SalesAnalytics.
     /// </summary>
@@ -185,7 +185,7 @@ public static class SalesAnalytics
     }
 
     /// <summary>
-    /// Panorama do Dashboard (Fase 5): KPIs do período contra o anterior de mesmo tamanho,
+    /// Panorama do Dashboard: KPIs do período contra o anterior de mesmo tamanho,
     /// qualidade (margem líquida, composição de pagamento, top produtos) e movimento por
     /// hora quando o filtro é um único dia. `from`/`to` são locais.
     /// </summary>

@@ -5,7 +5,7 @@ namespace PdvHibrido.Core.Printing;
 
 /// <summary>
 /// Line-by-line description of the comanda ("confer\u00eancia") ticket - the paper the attendant prints
-/// to let the customer confirm the items before settling the bill (fase 9 do SDD).
+/// to let the customer confirm the items before settling the bill.
 ///
 /// <para>
 /// It is a review copy, not a fiscal document: there is no payment line, no NFC-e key and machine-fiscal

@@ -6,7 +6,7 @@ using PdvHibrido.Core.Fiscal;
 namespace PdvHibrido.Core.Printing;
 
 /// <summary>
-/// Line by line description of the NFC-e DANFE, to be printed on a thermal paper (SDD fase 5).
+/// Line by line description of the NFC-e DANFE, to be printed on a thermal paper.
 ///
 /// The receipt is built only from data already stored (sale, company and fiscal document) -
 /// nothing in this class ever calls the SEFAZ.

@@ -11,7 +11,7 @@ using PdvHibrido.Core.Auth;
 namespace PdvHibrido.App.Views;
 
 /// <summary>
-/// Politica A, RF009/RF020: visao de todas as contas a receber
+/// Visao de todas as contas a receber
 /// e recebimentos por titulo ou "do cliente".
 /// </summary>
 public partial class ReceivablesView : UserControl
@@ -127,7 +127,7 @@ public partial class ReceivablesView : UserControl
     }
 
     /// <summary>
-    /// Recebimento avulso de cliente (RF020). O cliente selecionado na lista entra
+    /// Recebimento avulso de cliente. O cliente selecionado na lista entra
     /// pre-escolhido quando nao e consumidor final.
     /// </summary>
     private async void ReceiveFromCustomer_Click(object sender, RoutedEventArgs e)
@@ -147,7 +147,7 @@ public partial class ReceivablesView : UserControl
         }
     }
 
-    /// <summary>Extrato de contas de um cliente (RF009/RF012) em visualizacao e impressao.</summary>
+    /// <summary>Extrato de contas de um cliente em visualizacao e impressao.</summary>
     private async void StatementButton_Click(object sender, RoutedEventArgs e)
     {
         if ((ItemsList.SelectedItem as AccountRow)?.Customer is not { } customer)
@@ -170,7 +170,7 @@ public partial class ReceivablesView : UserControl
             (page, padding) => CustomerStatementDocument.Build(customer, receivables, now, page, padding));
     }
 
-    /// <summary>Desdobra ou transfere o saldo em aberto de uma conta (RF009).</summary>
+    /// <summary>Desdobra ou transfere o saldo em aberto de uma conta.</summary>
     private async void SplitButton_Click(object sender, RoutedEventArgs e)
     {
         if (ItemsList.SelectedItem is not AccountRow row)
@@ -194,7 +194,7 @@ public partial class ReceivablesView : UserControl
         }
     }
 
-    /// <summary>Conta a receber manual (RF009).</summary>
+    /// <summary>Conta a receber manual.</summary>
     private async void NewButton_Click(object sender, RoutedEventArgs e)
     {
         var confirmed = EntityFormWindow.ShowFor(this, "Nova conta a receber",

@@ -6,7 +6,7 @@ using PdvHibrido.Core.Operations;
 namespace PdvHibrido.App.Views;
 
 /// <summary>
-/// Relatorios (RF032-RF035): tela central reorganizada em abas de assunto — Visao Geral
+/// Relatorios: tela central reorganizada em abas de assunto — Visao Geral
 /// (painel somente leitura) e Vendas/Financeiro/Compras (listagem filtravel e imprimivel
 /// por relatorio). Cada aba e criada sob demanda na primeira visita.
 /// </summary>
