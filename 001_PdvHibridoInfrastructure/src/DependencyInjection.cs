@@ -689,50 +689,50 @@ CREATE TABLE IF NOT EXISTS ""financial_settlements"" (
 
         // ---------------------------------------------------------------
         // Shim módulo de Segurança: roles, permissions, user_roles,
-        // role_permissions, companies e audit_logs (FEAT-05 / FEAT-06).
+        // role_permissions, companies e audit_logs.
         // ---------------------------------------------------------------
         await EnsureSecurityTablesAsync(db);
 
         // ---------------------------------------------------------------
         // Shim campos fiscais: adiciona novas colunas em products e
-        // companies (FEAT-09).
+        // companies.
         // ---------------------------------------------------------------
         await EnsureFiscalColumnsAsync(db);
 
         // ---------------------------------------------------------------
         // Shim módulo PDV-Padaria: unidade de compra/fatiamento, embalagem
         // do fornecedor, múltiplo de venda, validade, tabelas de motivos
-        // de movimento e receitas (FEAT-14).
+        // de movimento e receitas.
         // ---------------------------------------------------------------
         await EnsureBakeryColumnsAsync(db);
 
         // ---------------------------------------------------------------
-        // Shim FEAT-15: insumos não vendáveis, flags fiscal/comercial,
+        // Shim de precificação: insumos não vendáveis, flags fiscal/comercial,
         // modo de precificação (custo/tabela) e tabelas de preço.
         // ---------------------------------------------------------------
         await EnsurePricingSchemaAsync(db);
 
         // ---------------------------------------------------------------
-        // Shim FEAT-17: Comandas / Mesas.
+        // Shim Comandas / Mesas.
         // ---------------------------------------------------------------
         await EnsureComandaSchemaAsync(db);
 
-        // FEAT-18: meios de pagamento + taxa (cartão).
+        // Meios de pagamento + taxa (cartão).
         await EnsurePaymentMethodSchemaAsync(db);
 
-        // FEAT-18: histórico de transações na maquininha de cartão.
+        // Histórico de transações na maquininha de cartão.
         await EnsureIntegrationSchemaAsync(db);
 
-        // FEAT-01: cancelamento de venda (colunas + reversão de estoque/financeiro).
+        // Cancelamento de venda (colunas + reversão de estoque/financeiro).
         await EnsureSaleCancelSchemaAsync(db);
 
-        // Melhoria: custo de produção registrado no lote.
+        // Custo de produção registrado no lote.
         await EnsureProductionCostSchemaAsync(db);
 
-        // FEAT-09: NFC-e via Focus NFe (tabela fiscal_documents)
+        // NFC-e via Focus NFe (tabela fiscal_documents)
         await EnsureFiscalDocumentSchemaAsync(db);
 
-        // FEAT-19: token assinado de licença (cache offline resiliente)
+        // Token assinado de licença (cache offline resiliente)
         await EnsureLicenseTokenSchemaAsync(db);
 
         // ---------------------------------------------------------------
@@ -1095,7 +1095,7 @@ CREATE TABLE IF NOT EXISTS ""production_batches"" (
     }
 
     /// <summary>
-    /// Shim do FEAT-15: novas colunas de classificação em products (idempotente)
+    /// Shim de precificação: novas colunas de classificação em products (idempotente)
     /// e tabelas system_parameters, price_tables, price_table_items,
     /// promotions e promotion_products.
     /// </summary>
@@ -1215,7 +1215,7 @@ CREATE UNIQUE INDEX IF NOT EXISTS ""IX_promotion_products_PromotionId_ProductId"
     }
 
     /// <summary>
-    /// Shim do FEAT-17: coluna em sales e tabelas comandas/comanda_items.
+    /// Shim de comandas: coluna em sales e tabelas comandas/comanda_items.
     /// </summary>
     private static async Task EnsureComandaSchemaAsync(PdvDbContext db)
     {
@@ -1281,7 +1281,7 @@ CREATE INDEX IF NOT EXISTS ""IX_comanda_items_ComandaId"" ON ""comanda_items"" (
     }
 
     /// <summary>
-    /// Shim do documento fiscal NFC-e (FEAT-09 · Focus NFe).
+    /// Shim do documento fiscal NFC-e (Focus NFe).
     /// </summary>
     private static async Task EnsureFiscalDocumentSchemaAsync(PdvDbContext db)
     {
@@ -1348,7 +1348,7 @@ CREATE INDEX IF NOT EXISTS ""IX_fiscal_documents_Status"" ON ""fiscal_documents"
     }
 
     /// <summary>
-    /// Shim do FEAT-18: colunas em payments + tabela payment_methods (cartão com taxa).
+    /// Shim de meios de pagamento: colunas em payments + tabela payment_methods (cartão com taxa).
     /// </summary>
     private static async Task EnsurePaymentMethodSchemaAsync(PdvDbContext db)
     {
@@ -1387,7 +1387,7 @@ CREATE UNIQUE INDEX IF NOT EXISTS ""IX_payment_methods_Name"" ON ""payment_metho
     }
 
     /// <summary>
-    /// Shim do FEAT-18: histórico de transações na maquininha de cartão.
+    /// Shim do histórico de transações na maquininha de cartão.
     /// </summary>
     private static async Task EnsureIntegrationSchemaAsync(PdvDbContext db)
     {
@@ -1422,7 +1422,7 @@ CREATE INDEX IF NOT EXISTS ""IX_terminal_transactions_SaleId"" ON ""terminal_tra
     }
 
     /// <summary>
-    /// Shim FEAT-19: adiciona a coluna LicenseToken em license_cache para
+    /// Shim do token de licença: adiciona a coluna LicenseToken em license_cache para
     /// bancos de instalações anteriores à versão do token assinado.
     /// </summary>
     private static async Task EnsureLicenseTokenSchemaAsync(PdvDbContext db)

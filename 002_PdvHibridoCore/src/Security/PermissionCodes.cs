@@ -1,6 +1,6 @@
 namespace PdvHibrido.Core.Security;
 
-/// <summary>Every system UI / service code the MVP checks. Codes come from <c>permissions</c> (seed).</summary>
+/// <summary>Every system UI / service code the app checks. Codes come from <c>permissions</c> (seed).</summary>
 public static class PermissionCodes
 {
     /// <summary>Legacy limit (%) for discounts without explicit permission table data in tests.</summary>

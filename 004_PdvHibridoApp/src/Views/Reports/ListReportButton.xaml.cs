@@ -11,7 +11,7 @@ using System.Windows.Media;
 namespace PdvHibrido.App.Views.Reports;
 
 /// <summary>
-/// Botão de Relatório de uma lista pronta (dano 3 · ações no lugar, padrão MOP TP-U-004 §7):
+/// Botão de Relatório de uma lista pronta:
 /// monta o relatório (no lugar do "Fazer Relatório" do xBase) e oferece pré-visualizar,
 /// Excel (.xlsx) ou CSV — no formato do Modelo EXCEL: título dentro da planilha, data/hora,
 /// filtros aplicados, cabeçalho pintado, zebra e linha de total. Atalho: Ctrl+P.

@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 namespace PdvHibrido.App.Views.Reports;
 
 /// <summary>
-/// Consulta genérica de um relatório do catálogo (dano 3 · Fazer Relatório no lugar,
-/// padrão MOP TP-U-004 §7): <see cref="Sales"/> reaproveita o mesmo leitor da operação,
+/// Consulta genérica de um relatório do catálogo:
+/// <see cref="Sales"/> reaproveita o mesmo leitor da operação,
 /// então as vendas do sistema e as da planilha/TXT do legado respondem do mesmo jeito.
 /// </summary>
 public sealed class ReportQuery
