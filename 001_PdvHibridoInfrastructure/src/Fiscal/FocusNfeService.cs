@@ -199,13 +199,13 @@ public sealed class FocusNfeService : IFiscalService
             // selected environment.
             if (!settings.Enabled || !settings.Simulation && !settings.HasActiveToken)
                 return 0;
-            List<int> manual;
+            List<int> saleIds;
             await using (var db = await _dbFactory.CreateDbContextAsync(ct))
             {
                 var ids = await db.FiscalDocuments.AsNoTracking()
                     .Where(x => x.Status == FiscalDocumentStatus.Pending || x.Status == FiscalDocumentStatus.Processing)
                     .OrderBy(x => x.Id).Select(x => x.SaleId).Take(50).ToListAsync(ct);
-                manual = new List<int>(ids);
+                saleIds = new List<int>(ids);
                 var lastBefore = await LastSaleBeforeEnableAsync(db, ct);
                 var floor = _clock() - BackfillWindow;
                 // At most 200 sales without any document are read, oldest id first, and only those
@@ -215,11 +215,11 @@ public sealed class FocusNfeService : IFiscalService
                     .Where(s => s.Id > lastBefore && s.Status == SaleStatus.Finalized
                         && !db.FiscalDocuments.Any(f => f.SaleId == s.Id))
                     .OrderBy(s => s.Id).Select(s => new { s.Id, s.SoldAt }).Take(200).ToListAsync(ct);
-                manual.AddRange(recent.Where(s => s.SoldAt >= floor).Select(s => s.Id).Take(50));
+                saleIds.AddRange(recent.Where(s => s.SoldAt >= floor).Select(s => s.Id).Take(50));
             }
             var sent = 0;
             // Distinct because a sale id can appear in both lists.
-            foreach (var saleId in manual.Distinct())
+            foreach (var saleId in saleIds.Distinct())
             {
                 ct.ThrowIfCancellationRequested();
                 var result = await EmitCoreAsync(saleId, settings, ct);
@@ -765,10 +765,10 @@ public sealed class FocusNfeService : IFiscalService
         var status = response.Status == 0 ? "sem conexao" : $"HTTP {(int)response.Status}";
         if (string.IsNullOrWhiteSpace(message))
         {
-            var raw = response.Raw.Length;
+            var rawLength = response.Raw.Length;
             // Only short raw bodies under 200 chars are shown, so long HTML error pages do not
             // reach the user.
-            message = raw > 0 && raw < 200 ? response.Raw.Trim() : null;
+            message = rawLength > 0 && rawLength < 200 ? response.Raw.Trim() : null;
         }
         return string.IsNullOrWhiteSpace(message) ? status : $"{message} ({status})";
     }

@@ -102,13 +102,13 @@ public sealed class ReportService : IReportService
         // Projeção leve: só os 2 campos necessários à janela, não a entidade inteira. O filtro
         // de data fica em memória, comparando instantes (independente do fuso gravado), com
         // início inclusivo e fim exclusivo.
-        var recent = await db.Sales.AsNoTracking()
+        var candidates = await db.Sales.AsNoTracking()
             .Where(x => x.Status == SaleStatus.Finalized)
             .Select(x => new { x.Id, x.SoldAt })
             .ToListAsync(ct);
         // Start is inclusive and end is exclusive. A sale exactly at the next midnight belongs to
         // the next day.
-        return recent.Where(x => x.SoldAt >= from && x.SoldAt < endExclusive).Select(x => x.Id).ToList();
+        return candidates.Where(x => x.SoldAt >= from && x.SoldAt < endExclusive).Select(x => x.Id).ToList();
     }
 
     public async Task<IReadOnlyList<Sale>> SalesOfDayAsync(DateTimeOffset day, CancellationToken ct = default)

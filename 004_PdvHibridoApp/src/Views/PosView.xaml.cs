@@ -490,10 +490,10 @@ public partial class PosView : UserControl
     {
         // Quantidade diferente de 1 fica destacada, evitando vender vários
         // itens por engano.
-        var above = _qtyCapture || GetQtyFromBox() != 1m;
-        QtyBox.Background = above ? (Brush)FindResource("AccentSoft") : Brushes.Transparent;
-        QtyBox.Foreground = above ? (Brush)FindResource("Accent") : (Brush)FindResource("TextPrimary");
-        QtyBox.FontWeight = above ? FontWeights.Bold : FontWeights.Normal;
+        var highlight = _qtyCapture || GetQtyFromBox() != 1m;
+        QtyBox.Background = highlight ? (Brush)FindResource("AccentSoft") : Brushes.Transparent;
+        QtyBox.Foreground = highlight ? (Brush)FindResource("Accent") : (Brush)FindResource("TextPrimary");
+        QtyBox.FontWeight = highlight ? FontWeights.Bold : FontWeights.Normal;
     }
 
     private async void SearchResultsBox_KeyDown(object sender, KeyEventArgs e)
@@ -704,7 +704,7 @@ public partial class PosView : UserControl
         }
     }
 
-    private void MultiplySelected_Click(object sender, RoutedEventArgs e)
+    private void ApplyQuantity_Click(object sender, RoutedEventArgs e)
     {
         if (CartList.SelectedItem is not CartLine line)
         {
@@ -712,7 +712,7 @@ public partial class PosView : UserControl
             return;
         }
         var qty = GetQtyFromBox();
-        // This sets the line to the Qtd value rather than multiplying it. Qtd is then reset to 1.
+        // This sets the line to the Qtd value. Qtd is then reset to 1.
         line.Quantity = decimal.Round(qty, 3);
         CartList.Items.Refresh();
         RefreshTotals();

@@ -90,10 +90,10 @@ public partial class ProductionView : UserControl
         SizeChanged += (_, e) =>
         {
             // Below 900 px wide, the toolbar buttons show only their icons.
-            var small = e.NewSize.Width < 900
+            var labelVisibility = e.NewSize.Width < 900
                 ? Visibility.Collapsed
                 : Visibility.Visible;
-            ProduceLabel.Visibility = NewRecipeLabel.Visibility = small;
+            ProduceLabel.Visibility = NewRecipeLabel.Visibility = labelVisibility;
         };
 
         PreviewKeyDown += async (_, e) =>

@@ -31,7 +31,7 @@ public partial class PurchasesView : UserControl
     private List<OrderRow> _orders = [];
     private List<ReceiptRow> _receipts = [];
     private string _statusFilter = "open";
-    private bool _loaded;
+    private bool _ready;
     private int? _drawerOrderId;
     private Action? _drawerPrint;
 
@@ -53,7 +53,7 @@ public partial class PurchasesView : UserControl
         // The flag is set only after InitializeComponent. The XAML marks a tab and a status chip
         // as checked, so their Checked handlers fire while the tree is still being built.
         // ApplyFilter and Tab_Checked return early until this is true.
-        _loaded = true;
+        _ready = true;
 
         Loaded += async (_, _) => await ReloadAsync();
         PreviewKeyDown += async (_, e) =>
@@ -130,8 +130,8 @@ public partial class PurchasesView : UserControl
     {
         // The OrdersTab Checked event can arrive before OrdersList exists, because the tab is
         // declared earlier in the XAML than the list. That is the reason for the null check
-        // alongside _loaded.
-        if (!_loaded || OrdersList is null) return;
+        // alongside _ready.
+        if (!_ready || OrdersList is null) return;
         // Search terms are normalized in the same way as each row's SearchText. An empty or blank
         // box yields no terms, and All over no terms matches every row.
         var terms = ProductSearch.Normalize(SearchBox.Text).Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -179,7 +179,7 @@ public partial class PurchasesView : UserControl
 
     private void Tab_Checked(object sender, RoutedEventArgs e)
     {
-        if (!_loaded || OrdersList is null) return;
+        if (!_ready || OrdersList is null) return;
         OrdersList.Visibility = ShowingOrders ? Visibility.Visible : Visibility.Collapsed;
         ReceiptsList.Visibility = ShowingOrders ? Visibility.Collapsed : Visibility.Visible;
         StatusChips.Visibility = ShowingOrders ? Visibility.Visible : Visibility.Collapsed;

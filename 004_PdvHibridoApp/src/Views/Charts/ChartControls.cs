@@ -149,14 +149,14 @@ namespace PdvHibrido.App.Views.Charts
             if (compare != null)
             {
                 compareCoordinates = compare.Select((p, i) => new Point(X(i), Y(p.Value))).ToList();
-                var dashedLine = new StreamGeometry();
-                using (var geo = dashedLine.Open())
+                var compareLine = new StreamGeometry();
+                using (var geo = compareLine.Open())
                 {
                     geo.BeginFigure(compareCoordinates[0], false, false);
                     geo.PolyLineTo(compareCoordinates.Skip(1).ToList(), true, true);
                 }
                 compareBrush = new SolidColorBrush(ChartPalette.Colors[2]);
-                dc.DrawGeometry(null, new Pen(compareBrush, 2.2) { LineJoin = PenLineJoin.Round }, dashedLine);
+                dc.DrawGeometry(null, new Pen(compareBrush, 2.2) { LineJoin = PenLineJoin.Round }, compareLine);
             }
 
             // Point markers are drawn only up to 31 points. Past that they would overlap into a

@@ -807,9 +807,9 @@ public partial class PosCheckoutForm : UserControl
         // True when the terminal can refund any transaction. Otherwise true only for the most
         // recent terminal-approved line. Example: card A then card B, with last-only refunds:
         // removing A is offered only without refund.
-        var lastTerminalPayment = _terminalInfo?.RefundsLastOnly != true
+        var canRefund = _terminalInfo?.RefundsLastOnly != true
             || ReferenceEquals(_ctx.Payments.LastOrDefault(p => p.TerminalLogId is not null), payment);
-        if (!lastTerminalPayment)
+        if (!canRefund)
         {
             return System.Windows.MessageBox.Show(
                        owner,
@@ -1420,12 +1420,12 @@ public partial class PosCheckoutForm : UserControl
     private void RefreshPaymentsList()
     {
         // Method ids must be unique; ToDictionary throws on a duplicate.
-        var fees = _methods.ToDictionary(x => x.Option.Id, x => x.Option);
+        var optionsById = _methods.ToDictionary(x => x.Option.Id, x => x.Option);
         PaymentsList.ItemsSource = _ctx.Payments.Select((p, i) =>
         {
             // A fee is shown only when the line's method is loaded, allows a fee, and has a
             // percent above zero.
-            var fee = p.PaymentMethodId is { } methodId && fees.TryGetValue(methodId, out var option) && option.AllowsFee
+            var fee = p.PaymentMethodId is { } methodId && optionsById.TryGetValue(methodId, out var option) && option.AllowsFee
                 ? option.FeePercent
                 : 0m;
             return new PaymentRow(i, p, fee);

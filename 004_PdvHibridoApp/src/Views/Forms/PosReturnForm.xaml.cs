@@ -657,14 +657,14 @@ public partial class PosReturnForm : UserControl
         private readonly Action _onChanged;
         private string _qtyText = "0";
 
-        public ItemRow(Sale sale, SaleItem item, decimal returned, bool saleOpen, Action onChanged)
+        public ItemRow(Sale sale, SaleItem item, decimal returned, bool saleFinalized, Action onChanged)
         {
             _sale = sale;
             Item = item;
             Returned = returned;
             // CanReturn is fixed when the row is built. A later change to the sale appears only
             // after the rows are rebuilt by LoadSaleAsync.
-            CanReturn = saleOpen && Remaining > 0;
+            CanReturn = saleFinalized && Remaining > 0;
             _onChanged = onChanged;
         }
 

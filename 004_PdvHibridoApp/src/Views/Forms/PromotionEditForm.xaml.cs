@@ -307,12 +307,12 @@ public partial class PromotionEditForm : UserControl
     {
         // With "all products" checked, the list and its filters are disabled, but the marks are
         // kept in case the box is unchecked.
-        bool wide = AllProductsBox.IsChecked ?? false;
-        ItemsList.IsEnabled = !wide;
-        SearchBox.IsEnabled = !wide;
-        CategoryBox.IsEnabled = !wide;
-        MarkVisibleButton.IsEnabled = !wide;
-        ClearVisibleButton.IsEnabled = !wide;
+        bool allProducts = AllProductsBox.IsChecked ?? false;
+        ItemsList.IsEnabled = !allProducts;
+        SearchBox.IsEnabled = !allProducts;
+        CategoryBox.IsEnabled = !allProducts;
+        MarkVisibleButton.IsEnabled = !allProducts;
+        ClearVisibleButton.IsEnabled = !allProducts;
     }
 
     private void UpdateSummary()
