@@ -187,8 +187,7 @@ public sealed class ProductService(IDbContextFactory<PdvDbContext> dbFactory) : 
         entity.Active = !entity.Active;
         entity.UpdatedAt = DateTimeOffset.Now;
         await db.SaveChangesAsync(cancellationToken);
-        var label = entity.Active ? "Produto ativado." : "Produto inativado.";
-        return CatalogActionResult.Ok(label);
+        return CatalogActionResult.Ok(entity.Active ? "Produto ativado." : "Produto inativado.");
     }
 
     /// <summary>

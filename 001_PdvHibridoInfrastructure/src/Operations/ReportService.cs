@@ -73,12 +73,11 @@ public sealed class ReportService : IReportService
             // The group key also contains the description. Items of one product whose Product is
             // missing form a separate group labelled with the id. When quantities tie, the group
             // met first wins, because ordering is stable.
-            var dayRank = sales.SelectMany(s => s.Items)
+            topProduct = sales.SelectMany(s => s.Items)
                 .GroupBy(i => new { i.ProductId, Desc = i.Product?.Description ?? $"#{i.ProductId}" })
                 .OrderByDescending(g => g.Sum(x => x.Quantity))
                 .Select(g => g.Key.Desc)
                 .FirstOrDefault();
-            topProduct = dayRank;
         }
 
         return new ReportSummary

@@ -796,7 +796,7 @@ public sealed class SaleService : ISaleService
             query = query.Where(x => ids.Contains(x.Id));
         }
 
-        var sales = await query
+        return await query
             .Include(x => x.Items)
             .Include(x => x.Payments)
             .Include(x => x.Seller)
@@ -804,8 +804,6 @@ public sealed class SaleService : ISaleService
             .OrderByDescending(x => x.Id)
             .Take(limit)
             .ToListAsync(ct);
-
-        return sales;
     }
 
     public async Task<Sale?> GetAsync(int id, CancellationToken ct = default)

@@ -135,8 +135,7 @@ public sealed class ProductionService : IProductionService
         }
 
         await db.SaveChangesAsync(ct);
-        var message = id.HasValue ? "Ficha atualizada." : "Ficha criada.";
-        return ProductionResult.Ok(message, null);
+        return ProductionResult.Ok(id.HasValue ? "Ficha atualizada." : "Ficha criada.", null);
     }
 
     public async Task<ProductionResult> SetRecipeActiveAsync(int id, bool active, CancellationToken ct = default)

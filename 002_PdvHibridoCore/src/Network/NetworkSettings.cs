@@ -124,8 +124,7 @@ public sealed class NetworkSettings
 
         var port = uri.IsDefaultPort && !HasExplicitPort(raw) ? defaultPort : uri.Port;
         // The path is reset to "/", so any path or query in the input is dropped.
-        var b = new UriBuilder(uri.Scheme, uri.Host, port, "/");
-        return b.Uri;
+        return new UriBuilder(uri.Scheme, uri.Host, port, "/").Uri;
     }
 
     // Uri.IsDefaultPort é true também quando o texto pede explicitamente :80 em http. Sem este cuidado,

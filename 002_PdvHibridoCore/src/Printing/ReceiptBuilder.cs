@@ -128,8 +128,7 @@ public static class ReceiptBuilder
             AddLine(lines, info, Money(it.Total), cols);
         }
         AddRule(lines, cols);
-        int itemCount = data.Items.Count;
-        AddLine(lines, $"Qtd. itens: {itemCount}", "", cols);
+        AddLine(lines, $"Qtd. itens: {data.Items.Count}", "", cols);
 
         // ---- Totals -------------------------------------------------------
         if (data.Discount > 0m)

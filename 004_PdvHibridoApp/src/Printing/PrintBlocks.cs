@@ -169,7 +169,7 @@ internal static class PrintBlocks
     internal static TableCell Cell(string text, bool right, bool bold)
     {
         var paragraph = new Paragraph(new Run(text)) { Margin = new Thickness(0) };
-        var cell = new TableCell(paragraph)
+        return new TableCell(paragraph)
         {
             Padding = new Thickness(4, 3, 4, 3),
             TextAlignment = right ? TextAlignment.Right : TextAlignment.Left,
@@ -177,7 +177,6 @@ internal static class PrintBlocks
             BorderBrush = Line,
             BorderThickness = new Thickness(0, 0, 0, 0.5)
         };
-        return cell;
     }
 
     /// <summary>

@@ -373,8 +373,7 @@ public partial class ComandasView : UserControl
         {
             return true;
         }
-        var owner = Window.GetWindow(this);
-        var auth = new SupervisorAuthWindow(_auth, permissionCode, reason) { Owner = owner };
+        var auth = new SupervisorAuthWindow(_auth, permissionCode, reason) { Owner = Window.GetWindow(this) };
         // Only an explicit true from the dialog counts as approval; closing it returns false or
         // null.
         return auth.ShowDialog() == true;

@@ -59,8 +59,7 @@ public partial class FiscalView : UserControl
             // here. RefreshStatus runs once in finally, after _saved and every control agree, even
             // when the read fails.
             _loading = true;
-            var settings = await _fiscal.GetSettingsAsync();
-            _saved = settings;
+            _saved = await _fiscal.GetSettingsAsync();
             EnabledSwitch.IsChecked = _saved.Enabled;
             SimulationBox.IsChecked = _saved.Simulation;
             EnvironmentBox.SelectedIndex = _saved.Environment == FiscalEnvironment.Production ? 1 : 0;

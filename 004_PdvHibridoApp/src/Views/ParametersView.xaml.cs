@@ -46,8 +46,7 @@ public partial class ParametersView : UserControl
 
     private async Task LoadAsync()
     {
-        var tables = await _priceTables.ListAsync(true);
-        var tableList = tables.ToList();
+        var tableList = (await _priceTables.ListAsync(true)).ToList();
         // Tables are bound before parameters are read so the saved ActivePriceTableId can be
         // matched against SelectedValuePath Id.
         ActivePriceTableCombo.ItemsSource = tableList;

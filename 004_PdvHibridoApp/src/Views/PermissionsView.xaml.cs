@@ -26,8 +26,7 @@ public partial class PermissionsView : UserControl
 
     private async Task LoadRolesAsync()
     {
-        var roles = await _permissions.ListRolesAsync();
-        RolesList.ItemsSource = roles;
+        RolesList.ItemsSource = await _permissions.ListRolesAsync();
     }
 
     private async void Edit_Click(object sender, RoutedEventArgs e) => await OpenEditAsync();

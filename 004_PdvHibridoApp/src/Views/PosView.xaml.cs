@@ -945,8 +945,7 @@ public partial class PosView : UserControl
             // instead.
             if (last is not null && last.Status != SaleStatus.Cancelled)
             {
-                var by = Window.GetWindow(this);
-                var answer = MessageBox.Show(by,
+                var answer = MessageBox.Show(Window.GetWindow(this),
                     $"Deseja reimprimir o último cupom?\n\n" +
                     $"Cupom {last.SaleNumber} · {last.SoldAt.ToLocalTime():dd/MM HH:mm} · {last.TotalAmount:C}\n\n" +
                     "Sim: imprime agora.\nNão: pesquisar outro cupom.",

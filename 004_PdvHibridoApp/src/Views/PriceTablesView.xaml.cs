@@ -50,12 +50,11 @@ public partial class PriceTablesView : UserControl
         var parameters = await _parameters.GetAsync();
         PricingModeCombo.SelectedValue = parameters.PricingMode;
 
-        var activeId = parameters.ActivePriceTableId;
         // The stored table id is used only if it is still among the active tables. Otherwise the
         // first active table is preselected, so an inactive or removed table is never shown as
         // chosen. With no active tables the combo stays empty, and saving in table mode is refused
         // at the check below.
-        if (activeId is int tableId && active.Any(x => x.Id == tableId))
+        if (parameters.ActivePriceTableId is int tableId && active.Any(x => x.Id == tableId))
         {
             ActivePriceTableCombo.SelectedValue = tableId;
         }

@@ -163,8 +163,7 @@ public partial class CashReportForm : UserControl
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)
     {
-        var window = Window.GetWindow(this);
-        window?.Close();
+        Window.GetWindow(this)?.Close();
     }
 
     private void ShowMessage(string message, bool success)

@@ -624,8 +624,7 @@ public partial class PosReturnForm : UserControl
         {
             Id = sale.Id;
             Number = sale.SaleNumber;
-            var itemCount = sale.Items.Count;
-            Meta = $"{sale.SoldAt.ToLocalTime():dd/MM HH:mm} · {itemCount} item(ns)" +
+            Meta = $"{sale.SoldAt.ToLocalTime():dd/MM HH:mm} · {sale.Items.Count} item(ns)" +
                    (sale.Customer is { IsConsumidorFinal: false } ? $" · {sale.Customer.Nome}" : string.Empty);
             TotalLabel = sale.TotalAmount.ToString("C", Culture);
             if (sale.Status == SaleStatus.Cancelled)

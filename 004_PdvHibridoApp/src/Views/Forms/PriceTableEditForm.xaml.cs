@@ -80,7 +80,7 @@ public partial class PriceTableEditForm : UserControl
         // that first call from filtering, and the filter is applied once here instead.
         _ready = true;
         ApplyFilter();
-        (string.IsNullOrWhiteSpace(CodeBox.Text) ? (UIElement)CodeBox : SearchBox).Focus();
+        (string.IsNullOrWhiteSpace(CodeBox.Text) ? CodeBox : SearchBox).Focus();
     }
 
     private void Line_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -79,8 +79,7 @@ public partial class ProductEditForm : UserControl
         {
             await LoadCategoriesAsync();
             await LoadTaxProfilesAsync();
-            var paramsSnapshot = await _parameters.GetAsync();
-            var manualCode = paramsSnapshot.ManualProductCode;
+            var manualCode = (await _parameters.GetAsync()).ManualProductCode;
 
             if (data is null)
             {
@@ -455,8 +454,7 @@ public partial class ProductEditForm : UserControl
             return;
         }
 
-        var enabled = TracksStockBox.IsChecked == true;
-        MinStockBox.IsEnabled = enabled;
+        MinStockBox.IsEnabled = TracksStockBox.IsChecked == true;
     }
 
     private void UpdateFiscalBadge(bool ready)

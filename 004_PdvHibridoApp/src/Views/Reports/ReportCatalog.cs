@@ -86,7 +86,7 @@ public static class ReportCatalog
     {
         // The payment filter is applied in memory after loading, on the payment lines that
         // SalesAnalytics derives from each sale.
-        IEnumerable<Sale> sales = (await q.Sales()).AsEnumerable();
+        IEnumerable<Sale> sales = await q.Sales();
         if (!string.IsNullOrEmpty(q.Payment))
             sales = sales.Where(x => SalesAnalytics.PaymentLines(x).Any(p => p.Name == q.Payment));
         var rows = sales.ToList();
