@@ -36,7 +36,7 @@ public partial class PaymentMethodsView : UserControl
         var shortcut = 0;
         ItemsList.ItemsSource = _items.Select(x => new Row(
             x,
-            x.Active && shortcut < 8 ? $"F{++shortcut}" : "—")).ToList();
+            x.Active && shortcut < PosCheckoutForm.MaxShortcuts ? $"F{++shortcut}" : "—")).ToList();
     }
 
     private async void NewButton_Click(object sender, RoutedEventArgs e)

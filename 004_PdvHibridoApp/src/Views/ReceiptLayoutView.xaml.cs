@@ -185,9 +185,9 @@ public partial class ReceiptLayoutView : UserControl
         PreviewImage.Width = page.Width * zoom;
         PreviewImage.Height = page.Height * zoom;
 
-        // DrawingImage units are WPF device-independent pixels, 96 per inch, so height / 96 * 25.4
+        // DrawingImage units are WPF device-independent pixels, 96 per inch, so height / DipPerMm
         // gives millimetres; e.g. 1134 px is about 300 mm.
-        var mm = page.Height / 96d * 25.4;
+        var mm = page.Height / ReceiptRenderer.DipPerMm;
         PreviewInfoText.Text =
             $"Venda de exemplo · papel {layout.PaperWidthMm} mm · {layout.Columns} letras por linha · {mm:0} mm de comprimento.";
     }

@@ -361,7 +361,7 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
                     // recently always applies; a non-zero code stops here and the requested
                     // operation is never attempted.
                     var config = PlugPagNative.Configure(settings.ComPort, "Padaria", AppVersionLabel());
-                    if (config != 0)
+                    if (config != PlugPagNative.RetOk)
                     {
                         return Fail(DescribeError(config, null), config);
                     }
@@ -370,7 +370,7 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
                     // Zero is the only success code; any other code is reported as a failure that
                     // still carries the terminal's own text and, when present, its transaction
                     // code and serial.
-                    return code == 0 ? FromNative(native, code) : Fail(DescribeError(code, native.Message), code, native: native);
+                    return code == PlugPagNative.RetOk ? FromNative(native, code) : Fail(DescribeError(code, native.Message), code, native: native);
                 }
                 catch (Exception ex) when (ex is DllNotFoundException or BadImageFormatException
                                                or EntryPointNotFoundException)

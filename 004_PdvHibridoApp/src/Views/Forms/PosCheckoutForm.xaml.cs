@@ -654,7 +654,7 @@ public partial class PosCheckoutForm : UserControl
             ShortcutsText.Text += (_terminalInfo.AllowsPix ? "\nCartao e Pix  cobrados na maquininha" : "\nCartao  cobrado direto na maquininha") + "\n+ / -  parcelas no credito";
 
             // Parcelas de 1 a 12x.
-            InstallmentsBox.ItemsSource = Enumerable.Range(1, 12)
+            InstallmentsBox.ItemsSource = Enumerable.Range(1, TerminalRules.MaxInstallments)
                 .Select(n => n == 1 ? "1x (a vista)" : $"{n}x")
                 .ToList();
             InstallmentsBox.SelectedIndex = 0;
@@ -1281,7 +1281,7 @@ public partial class PosCheckoutForm : UserControl
 
         CheckoutPanel.Visibility = Visibility.Collapsed;
         ChangeOverlay.Visibility = Visibility.Visible;
-        (_printByDefault ? (UIElement)OverlayPrintButton : OverlayDoneButton).Focus();
+        (_printByDefault ? OverlayPrintButton : OverlayDoneButton).Focus();
     }
 
     private void OverlayDone_Click(object sender, RoutedEventArgs e) => this.CloseParentFormAsSaved();
