@@ -125,8 +125,6 @@ public sealed class ComandaService : IComandaService
         if (product is null)
             return OpResult.Fail("Produto nao encontrado ou nao vendavel.");
 
-        // The price is quoted for this quantity; a merge below quotes the merged total again.
-        var quote = await _pricing.GetUnitPriceAsync(productId, quantity, ct);
         // Quantities are kept to three decimals, which is enough for weighed goods in kilograms.
         quantity = decimal.Round(quantity, 3);
 
@@ -145,6 +143,8 @@ public sealed class ComandaService : IComandaService
             }
         }
 
+        // A new line is priced for its own quantity.
+        var quote = await _pricing.GetUnitPriceAsync(productId, quantity, ct);
         db.ComandaItems.Add(new ComandaItem
         {
             ComandaId = comandaId,
