@@ -22,7 +22,6 @@ public partial class AuditLogView : UserControl
     private ComboBox? _userCombo;
     private ComboBox? _actionCombo;
     private int _version;
-    private bool _truncated;
 
     public AuditLogView(IAuditService audit, IUserAdminService users)
     {
@@ -110,7 +109,8 @@ public partial class AuditLogView : UserControl
             var to = new DateTimeOffset(Filters.To.AddDays(1).AddTicks(-1));
             var logs = await _audit.QueryAsync(from, to, _tableCombo.SelectedValue as string, _userCombo?.SelectedValue as int?, Limit);
             if (version != _version) return;
-            _truncated = logs.Count >= Limit;
+            // Truncation is judged before the action filter narrows the rows in memory.
+            var truncated = logs.Count >= Limit;
 
             // inclusões/alterações/exclusões: a ação "Delete" do banco compreende a
             // desativação lógica, exibida à parte como "SoftDelete"
@@ -120,7 +120,7 @@ public partial class AuditLogView : UserControl
             if (!string.IsNullOrEmpty(action))
                 logs = logs.Where(l => action == "Delete" ? l.Action is "Delete" or "SoftDelete" : l.Action == action).ToList();
 
-            Table.ShowData(Build(logs));
+            Table.ShowData(Build(logs, truncated));
         }
         catch (Exception ex)
         {
@@ -132,7 +132,7 @@ public partial class AuditLogView : UserControl
         }
     }
 
-    private ReportTableData Build(IReadOnlyList<AuditLog> logs)
+    private ReportTableData Build(IReadOnlyList<AuditLog> logs, bool truncated)
     {
         var filters = new List<string> { "Período: " + Filters.Description };
         // Index 0 of each combo is the "all" option, so only a real choice appears in the filter
@@ -165,8 +165,8 @@ public partial class AuditLogView : UserControl
             Metrics =
             [
                 new ReportMetric("Registros", logs.Count.ToString("N0", ReportFormat.Culture),
-                    _truncated ? MetricTone.Warning : MetricTone.Neutral,
-                    _truncated ? $"Mostrando os {Limit} mais recentes. Reduza o período ou use os filtros." : null),
+                    truncated ? MetricTone.Warning : MetricTone.Neutral,
+                    truncated ? $"Mostrando os {Limit} mais recentes. Reduza o período ou use os filtros." : null),
                 new ReportMetric("Usuários", logs.Select(l => l.UserId).Distinct().Count().ToString("N0", ReportFormat.Culture)),
                 new ReportMetric("Exclusões", deletions.ToString("N0", ReportFormat.Culture), deletions > 0 ? MetricTone.NegativeValue : MetricTone.Neutral)
             ]
