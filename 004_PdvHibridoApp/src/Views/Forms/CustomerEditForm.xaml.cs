@@ -125,9 +125,7 @@ public partial class CustomerEditForm : UserControl
     }
 
     private static bool TryParseDecimal(string? text, out decimal value)
-        => (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-            && FormInputHelpers.HasValidGrouping(text!, CultureInfo.CurrentCulture.NumberFormat))
-           || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+        => FormInputHelpers.TryParseDecimal(text, out value);
 
     private void ShowMessage(string message, bool success)
     {

@@ -13,12 +13,12 @@ internal static class FormInputHelpers
     /// comma-decimal system; NumberStyles.Number rejects currency symbols. The user's culture is
     /// taken only where its group separators stand before groups of three digits.
     /// </summary>
-    public static bool TryParseDecimal(string text, out decimal value)
+    public static bool TryParseDecimal(string? text, out decimal value)
         => (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
-            && HasValidGrouping(text, CultureInfo.CurrentCulture.NumberFormat))
+            && HasValidGrouping(text!, CultureInfo.CurrentCulture.NumberFormat))
            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 
-    public static bool HasValidGrouping(string text, NumberFormatInfo format)
+    private static bool HasValidGrouping(string text, NumberFormatInfo format)
     {
         var separator = format.NumberGroupSeparator;
         if (separator.Length == 0)

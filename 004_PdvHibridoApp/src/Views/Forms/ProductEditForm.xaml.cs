@@ -479,13 +479,7 @@ public partial class ProductEditForm : UserControl
     /// three digits, falls to the invariant culture as 10.50.
     /// </summary>
     private static bool TryParseDecimal(string? text, out decimal value)
-    {
-        return (decimal.TryParse(text, System.Globalization.NumberStyles.Number,
-                   System.Globalization.CultureInfo.CurrentCulture, out value)
-                && FormInputHelpers.HasValidGrouping(text!, System.Globalization.CultureInfo.CurrentCulture.NumberFormat))
-               || decimal.TryParse(text, System.Globalization.NumberStyles.Number,
-                   System.Globalization.CultureInfo.InvariantCulture, out value);
-    }
+        => FormInputHelpers.TryParseDecimal(text, out value);
 
     private void ShowMessage(string message, bool success)
     {
