@@ -453,8 +453,7 @@ public static class ListReport
         }
         // The sign is read before the symbols are stripped. Both "-R$ 230,25" and "(R$ 230,25)"
         // give -230.25. A sign placed right after "R$" is counted as well.
-        var negative = t.StartsWith('-') || t.StartsWith('(')
-            || t.Replace("R$", string.Empty).TrimStart().StartsWith('-');
+        var negative = t.StartsWith('(') || t.Replace("R$", string.Empty).TrimStart().StartsWith('-');
         t = t.Replace("R$", string.Empty).Replace("-", string.Empty).Replace("+", string.Empty)
             .Replace("(", string.Empty).Replace(")", string.Empty).Trim();
         if (!decimal.TryParse(t, System.Globalization.NumberStyles.Number, PtBr, out value))
