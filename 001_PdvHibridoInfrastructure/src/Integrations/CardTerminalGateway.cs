@@ -49,7 +49,7 @@ public sealed class CardTerminalGateway : ICardTerminalGateway
             {
                 Provider = TerminalProviders.MercadoPago,
                 Name = TerminalProviders.Label(TerminalProviders.MercadoPago),
-                Detail = "Point " + new MercadoPagoTerminal(settings.TerminalId, "", "", "", "").Serial,
+                Detail = "Point " + MercadoPagoTerminal.SerialOf(settings.TerminalId),
                 Simulation = settings.Simulation,
                 CanCancelWhileWaiting = true,
                 RefundsLastOnly = false,

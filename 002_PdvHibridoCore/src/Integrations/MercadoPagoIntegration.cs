@@ -14,9 +14,12 @@ public sealed record MercadoPagoTerminal(
     public bool IsPdvMode => string.Equals(OperatingMode, "PDV", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>A parte do Id depois de "__", ou o Id inteiro quando não há separador.</summary>
-    public string Serial => Id.Contains("__", StringComparison.Ordinal)
-        ? Id[(Id.IndexOf("__", StringComparison.Ordinal) + 2)..]
-        : Id;
+    public string Serial => SerialOf(Id);
+
+    /// <summary>A parte de um Id de maquininha depois de "__", ou o Id inteiro sem separador.</summary>
+    public static string SerialOf(string id) => id.Contains("__", StringComparison.Ordinal)
+        ? id[(id.IndexOf("__", StringComparison.Ordinal) + 2)..]
+        : id;
 
     /// <summary>
     /// The Id is split at the first "__". "ABC__123" gives Model "ABC" and Serial "123". Without a

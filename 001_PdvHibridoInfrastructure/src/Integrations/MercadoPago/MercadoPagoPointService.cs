@@ -389,7 +389,7 @@ public sealed class MercadoPagoPointService : IMercadoPagoPointService
             Bin = Text(card, "first_six_digits"),
             Holder = Text(card, "last_four_digits"),
             UserReference = reference,
-            TerminalSerial = new MercadoPagoTerminal(settings.TerminalId, "", "", "", "").Serial,
+            TerminalSerial = MercadoPagoTerminal.SerialOf(settings.TerminalId),
             Date = now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
             Time = now.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
         };
@@ -399,11 +399,9 @@ public sealed class MercadoPagoPointService : IMercadoPagoPointService
         IProgress<string>? progress, CancellationToken ct)
     {
         progress?.Report("Simulacao: cliente pagando na maquininha...");
-        // Centavos ",13" recusam - permite testar o caminho de falha sem maquininha.
-        var cents = (int)(decimal.Round(request.Amount, 2) * 100) % 100;
-        if (cents == 13)
+        if (PagBankTerminalService.IsSimulatedDecline(request.Amount))
         {
-            return await SimulateAsync(Fail("Simulacao: transacao negada (valores terminados em ,13 sao recusados para testar a recusa).", -1, true), ct);
+            return await SimulateAsync(Fail(PagBankTerminalService.SimulatedDeclineMessage, -1, true), ct);
         }
 
         var now = DateTime.Now;

@@ -20,7 +20,7 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
 {
     public const string Provider = "PagBank";
 
-    private const string KeyEnabled = "integration.pagbank.enabled";
+    private const string KeyEnabled = IntegrationKeys.PagBankEnabled;
     private const string KeyComPort = "integration.pagbank.comport";
     private const string KeySimulation = "integration.pagbank.simulation";
 
@@ -394,12 +394,10 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
     private async Task<TerminalResult> SimulateChargeAsync(TerminalChargeRequest request, string reference,
         CancellationToken ct)
     {
-        // Centavos ",13" recusam - permite testar o caminho de falha sem maquininha.
-        var cents = (int)(decimal.Round(request.Amount, 2) * 100) % 100;
         // Only the simulated path declines on ",13"; the real terminal never sees this rule.
-        if (cents == 13)
+        if (IsSimulatedDecline(request.Amount))
         {
-            return await SimulateAsync(Fail("Simulacao: transacao negada (valores terminados em ,13 sao recusados para testar a recusa).", -1004, true), ct);
+            return await SimulateAsync(Fail(SimulatedDeclineMessage, -1004, true), ct);
         }
 
         var now = DateTime.Now;
@@ -434,6 +432,15 @@ public sealed class PagBankTerminalService : IPaymentTerminalService
 
     private Task<TerminalResult> LogAsync(TerminalTransaction log, TerminalResult result, CancellationToken ct)
         => LogTransactionAsync(_dbFactory, Provider, log, result);
+
+    /// <summary>
+    /// Centavos ",13" recusam na simulação - permite testar o caminho de falha sem maquininha;
+    /// a regra vale também para o Mercado Pago.
+    /// </summary>
+    internal static bool IsSimulatedDecline(decimal amount) => (int)(decimal.Round(amount, 2) * 100) % 100 == 13;
+
+    internal const string SimulatedDeclineMessage =
+        "Simulacao: transacao negada (valores terminados em ,13 sao recusados para testar a recusa).";
 
     /// <summary>
     /// Grava a transação da maquininha no histórico; usado também pelo Mercado Pago.
