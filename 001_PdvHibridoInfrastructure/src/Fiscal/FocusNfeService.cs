@@ -202,10 +202,9 @@ public sealed class FocusNfeService : IFiscalService
             List<int> saleIds;
             await using (var db = await _dbFactory.CreateDbContextAsync(ct))
             {
-                var ids = await db.FiscalDocuments.AsNoTracking()
+                saleIds = await db.FiscalDocuments.AsNoTracking()
                     .Where(x => x.Status == FiscalDocumentStatus.Pending || x.Status == FiscalDocumentStatus.Processing)
                     .OrderBy(x => x.Id).Select(x => x.SaleId).Take(50).ToListAsync(ct);
-                saleIds = new List<int>(ids);
                 var lastBefore = await LastSaleBeforeEnableAsync(db, ct);
                 var floor = _clock() - BackfillWindow;
                 // At most 200 sales without any document are read, oldest id first, and only those

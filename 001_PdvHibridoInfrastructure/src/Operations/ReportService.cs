@@ -247,10 +247,8 @@ public sealed class ReportService : IReportService
     public async Task<IReadOnlyList<CashSummary>> CashClosingsAsync(DateTimeOffset? from, DateTimeOffset? to, CancellationToken ct = default)
     {
         var start = from ?? DateTimeOffset.MinValue;
-        // The value from this line is overwritten whenever to is given. MaxValue only applies when
-        // to is null, and then every later closing is included.
-        var end = to ?? DateTimeOffset.MaxValue;
-        if (to is not null) end = EndOfDay(to.Value);
+        // With no to, every later closing is included.
+        var end = to is null ? DateTimeOffset.MaxValue : EndOfDay(to.Value);
 
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
 
