@@ -201,12 +201,6 @@ public partial class PurchaseDocumentForm : UserControl
         MessageText.Visibility = Visibility.Visible;
     }
 
-    private sealed class ProductOption(Product p)
-    {
-        public Product Product => p;
-        public string Label => $"{p.InternalCode} - {p.Description}";
-    }
-
     /// <summary>Linha editável: quantidade e custo ficam como texto até salvar.</summary>
     private sealed class ItemRow(Product p, decimal quantity, decimal cost, int? orderItemId, decimal? pending)
     {

@@ -160,12 +160,6 @@ public partial class RecipeEditForm : UserControl
         MessageText.Visibility = Visibility.Visible;
     }
 
-    private sealed class ProductOption(Product p)
-    {
-        public Product Product => p;
-        public string Label => $"{p.InternalCode} - {p.Description}";
-    }
-
     private sealed class ItemRow(Product p, decimal quantity)
     {
         public Product Product => p;

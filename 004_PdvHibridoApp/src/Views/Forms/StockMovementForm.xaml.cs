@@ -147,10 +147,4 @@ public partial class StockMovementForm : UserControl
         MessageText.Foreground = (Brush)FindResource(success ? "Success" : "Danger");
         MessageText.Visibility = Visibility.Visible;
     }
-
-    private sealed class ProductOption(Product p)
-    {
-        public Product Product => p;
-        public string Label => $"{p.InternalCode} - {p.Description}";
-    }
 }
