@@ -276,7 +276,7 @@ public sealed class ReceiptPrinter
     /// Acha a impressora pelo nome cadastrado — aceita o nome completo ou o nome
     /// da fila no Windows (comparação sem caixa).
     /// </summary>
-    private static PrintQueue? FindQueue(LocalPrintServer server, string name)
+    internal static PrintQueue? FindQueue(LocalPrintServer server, string name)
     {
         PrintQueue? found = null;
         // Only the first queue matching by full name or short name is kept; every other enumerated

@@ -41,9 +41,7 @@ public static class ShelfLabelPrinter
         using var server = new LocalPrintServer();
         var queue = string.IsNullOrWhiteSpace(settings.PrinterName)
             ? LocalPrintServer.GetDefaultPrintQueue()
-            : server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
-                .FirstOrDefault(q => string.Equals(q.FullName, settings.PrinterName, StringComparison.OrdinalIgnoreCase)
-                                     || string.Equals(q.Name, settings.PrinterName, StringComparison.OrdinalIgnoreCase));
+            : ReceiptPrinter.FindQueue(server, settings.PrinterName);
         if (queue is null)
             return OpResult.Fail($"Impressora '{settings.PrinterName}' não encontrada. Confira em Etiquetas.");
 
