@@ -19,7 +19,7 @@ namespace PdvHibrido.App.Printing;
 public partial class ReportPreviewWindow : Window
 {
     /// <summary>A4 em DIPs (1/96 pol).</summary>
-    private static readonly Size A4 = new(210 * 96 / 25.4, 297 * 96 / 25.4);
+    private static readonly Size A4 = new(210 * ReceiptRenderer.DipPerMm, 297 * ReceiptRenderer.DipPerMm);
     private const double Side = 36;
 
     /// <summary>Fonte do nome da empresa no cabeçalho; definida pelo App ao montar os serviços.</summary>
