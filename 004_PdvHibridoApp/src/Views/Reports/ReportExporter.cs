@@ -35,10 +35,10 @@ public static class ReportExporter
         var sheet = new StringBuilder();
         sheet.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>")
              .Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>");
-        AppendRow(sheet, 1, data.Columns.Select(c => (object?)c.Header).ToArray(), data.Columns, header: true);
+        AppendRow(sheet, 1, [], data.Columns, data.Columns.Select(c => c.Header).ToArray());
         var number = 2;
         foreach (var row in rows)
-            AppendRow(sheet, number++, row.Values, data.Columns, header: false, row.Cells);
+            AppendRow(sheet, number++, row.Values, data.Columns, row.Cells);
         sheet.Append("</sheetData></worksheet>");
 
         var sheetName = SecurityElement.Escape(SheetName(data.Title));
@@ -78,14 +78,14 @@ public static class ReportExporter
         }
     }
 
-    private static void AppendRow(StringBuilder sheet, int number, object?[] values, IReadOnlyList<ReportColumn> columns, bool header, string[]? cells = null)
+    private static void AppendRow(StringBuilder sheet, int number, object?[] values, IReadOnlyList<ReportColumn> columns, string[] cells)
     {
         sheet.Append("<row r=\"").Append(number).Append("\">");
         for (var i = 0; i < columns.Count; i++)
         {
             var reference = ColumnName(i) + number.ToString(CultureInfo.InvariantCulture);
             var value = i < values.Length ? values[i] : null;
-            if (!header && columns[i].IsNumeric && value is decimal or double or int or long)
+            if (columns[i].IsNumeric && value is decimal or double or int or long)
             {
                 var raw = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
                 // Percent cells hold 12.5 for 12.5%, as on screen.
@@ -93,7 +93,7 @@ public static class ReportExporter
             }
             else
             {
-                var text = header ? Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty : cells?[i] ?? string.Empty;
+                var text = cells[i];
                 sheet.Append($"<c r=\"{reference}\" t=\"inlineStr\"><is><t xml:space=\"preserve\">{SecurityElement.Escape(text)}</t></is></c>");
             }
         }
