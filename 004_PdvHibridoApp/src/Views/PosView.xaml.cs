@@ -743,16 +743,23 @@ public partial class PosView : UserControl
 
         _cart.Clear();
         _payments.Clear();
-        // The comanda link, its discount and its customer are dropped together with the cart, so
-        // they cannot carry over to the next sale.
+        ResetPendingSale();
+        RefreshTotals();
+        ShowMessage("Carrinho limpo.", true);
+    }
+
+    /// <summary>
+    /// The supervisor overrides, the comanda link, its discount and its customer are dropped, so
+    /// they cannot carry over to the next sale.
+    /// </summary>
+    private void ResetPendingSale()
+    {
+        _discountOverrideGranted = false;
+        _creditOverrideGranted = false;
         _linkedComandaId = null;
         _pendingDiscount = 0;
         _pendingCustomerId = null;
-        _discountOverrideGranted = false;
-        _creditOverrideGranted = false;
         ComandaHintText.Visibility = Visibility.Collapsed;
-        RefreshTotals();
-        ShowMessage("Carrinho limpo.", true);
     }
 
     private async void BrowseProducts_Click(object sender, RoutedEventArgs e)
@@ -899,14 +906,8 @@ public partial class PosView : UserControl
             PreselectedCustomerId = _pendingCustomerId,
             OnCheckoutSuccess = () =>
             {
-                // On success, the supervisor overrides and the comanda data are reset, so the next
-                // sale starts without them.
-                _discountOverrideGranted = false;
-                _creditOverrideGranted = false;
-                _linkedComandaId = null;
-                _pendingDiscount = 0;
-                _pendingCustomerId = null;
-                ComandaHintText.Visibility = Visibility.Collapsed;
+                // On success the next sale starts without this one's overrides and comanda data.
+                ResetPendingSale();
                 MessageText.Visibility = Visibility.Collapsed;
             }
         };
