@@ -406,7 +406,7 @@ public sealed class NetworkServer : IAsyncDisposable
         // Desktop terminals must send exactly the server version, compared in ordinal form. Any
         // difference, including a missing header, gives 409, because RPC binding depends on
         // matching method signatures.
-        var version = ctx.Request.Headers["X-Padaria-Version"].ToString();
+        var version = ctx.Request.Headers[RemoteConnection.VersionHeader].ToString();
         if (!string.Equals(version, _version, StringComparison.Ordinal))
         {
             await WriteErrorAsync(ctx, StatusCodes.Status409Conflict, "version",
@@ -425,7 +425,7 @@ public sealed class NetworkServer : IAsyncDisposable
     /// </summary>
     private bool CheckAccessKey(HttpContext ctx)
     {
-        var given = Encoding.UTF8.GetBytes(NetworkSettings.NormalizeKey(ctx.Request.Headers["X-Padaria-Key"].ToString()));
+        var given = Encoding.UTF8.GetBytes(NetworkSettings.NormalizeKey(ctx.Request.Headers[RemoteConnection.KeyHeader].ToString()));
         var expected = Encoding.UTF8.GetBytes(_accessKey);
         return given.Length == expected.Length && given.Length != 0
             && CryptographicOperations.FixedTimeEquals(given, expected);
@@ -433,7 +433,7 @@ public sealed class NetworkServer : IAsyncDisposable
 
     private static string TerminalName(HttpContext ctx)
     {
-        var name = ctx.Request.Headers["X-Padaria-Terminal"].ToString();
+        var name = ctx.Request.Headers[RemoteConnection.TerminalHeader].ToString();
         return $"{(name.Length == 0 ? "?" : name)} ({ctx.Connection.RemoteIpAddress})";
     }
 
