@@ -51,7 +51,7 @@ public class Comanda
     /// </summary>
     public decimal Subtotal => Items
         .Where(item => item.VoidedAt == null)
-        .Sum(item => decimal.Round(item.UnitPrice * item.Quantity, 2));
+        .Sum(item => item.LineTotal);
 
     /// <summary>
     /// The total never goes below zero, even when the discount is larger than the subtotal.
