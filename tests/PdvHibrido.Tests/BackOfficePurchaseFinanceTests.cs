@@ -131,8 +131,7 @@ public class BackOfficePurchaseFinanceTests
         var finance = app.Get<IFinanceService>();
         var cash = app.Get<ICashRegisterService>();
         var customer = await BackOfficeData.CustomerAsync(app, "Maria");
-        Assert.True((await cash.OpenAsync(app.UserId, 100m)).Success);
-        var cashId = (await cash.GetOpenForUserAsync(app.UserId))!.Id;
+        var cashId = await SellingData.OpenCashAsync(app);
         var receivable = (Receivable)(await finance.CreateReceivableAsync(customer, "Encomenda bolo", new DateTimeOffset(DateTime.Today.AddDays(7)), 80m, null, null)).Data!;
 
         var settled = await finance.SettleReceivableAsync(receivable.Id, 80m, PaymentMethod.Cash, app.UserId, null, cashId);

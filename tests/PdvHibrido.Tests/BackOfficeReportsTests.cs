@@ -19,8 +19,7 @@ public class BackOfficeReportsTests
         credit.FeePercent = 2m;
         Assert.True((await methods.SaveAsync(credit)).Success);
         var cash = app.Get<ICashRegisterService>();
-        Assert.True((await cash.OpenAsync(app.UserId, 100m)).Success);
-        var cashId = (await cash.GetOpenForUserAsync(app.UserId))!.Id;
+        var cashId = await SellingData.OpenCashAsync(app);
 
         await SellAsync(app, cashId, [Line(cake, 10m, 2m), Line(bread, 5m, 1m)], new PaymentLine { PaymentMethodId = money.Id, Method = money.Kind, MethodName = money.Name, Amount = 30m });
         await SellAsync(app, cashId, [Line(bread, 5m, 3m)], new PaymentLine { PaymentMethodId = credit.Id, Method = credit.Kind, MethodName = credit.Name, Amount = 15m });
@@ -98,10 +97,7 @@ public class BackOfficeReportsTests
 
     private static async Task SellAsync(TestApp app, int cashId, IReadOnlyList<CartLine> items, PaymentLine payment)
     {
-        var result = await app.Get<ISaleService>().CheckoutAsync(new CheckoutRequest
-        {
-            CashRegisterId = cashId, SellerUserId = app.UserId, Items = items, Payments = [payment]
-        });
+        var result = await SellingData.CheckoutAsync(app, cashId, items, [payment]);
         Assert.True(result.Success, result.Message);
     }
 }

@@ -232,32 +232,22 @@ public sealed class OutsideServersTests
             LegalName = "Padaria Pao Quente Ltda", Document = "11.222.333/0001-81",
             StateRegistration = "110.042.490.114", TaxRegime = TaxRegime.SimplesNacional,
         });
-        var categories = app.Get<ICategoryService>();
-        if ((await categories.ListAsync()).FirstOrDefault(c => c.Name == "Paes") is not { } category)
-        {
-            Assert.True((await categories.CreateAsync(new CategoryInput { Name = "Paes" })).Success);
-            category = (await categories.ListAsync()).First(c => c.Name == "Paes");
-        }
+        var categoryId = await SellingData.CategoryAsync(app);
         var products = app.Get<IProductService>();
         var code = "P" + price.ToString("0.00").Replace(",", "").Replace(".", "");
-        if ((await products.ListAsync(code)).FirstOrDefault(p => p.InternalCode == code) is not { } product)
+        var created = await products.CreateAsync(new ProductInput
         {
-            var created = await products.CreateAsync(new ProductInput
-            {
-                CategoryId = category.Id, InternalCode = code, Description = "Pao de forma " + code,
-                SalePrice = price, StockQuantity = 50m, Ncm = "1905.90.90",
-            });
-            Assert.True(created.Success, created.Message);
-            product = (await products.ListAsync(code)).First(p => p.InternalCode == code);
-        }
-        var cash = app.Get<ICashRegisterService>();
-        var register = await cash.GetOpenForUserAsync(app.UserId)
-            ?? (CashRegister)(await cash.OpenAsync(app.UserId, 50m)).Data!;
+            CategoryId = categoryId, InternalCode = code, Description = "Pao de forma " + code,
+            SalePrice = price, StockQuantity = 50m, Ncm = "1905.90.90",
+        });
+        Assert.True(created.Success, created.Message);
+        var product = (await products.ListAsync(code)).First(p => p.InternalCode == code);
+        var cashId = await SellingData.OpenCashAsync(app, 50m);
         var option = (await app.Get<IPaymentMethodService>().ListAsync(true)).First(m => m.Kind == method);
 
         var result = await app.Get<ISaleService>().CheckoutAsync(new CheckoutRequest
         {
-            CashRegisterId = register.Id,
+            CashRegisterId = cashId,
             SellerUserId = app.UserId,
             Items = [new CartLine { ProductId = product.Id, Description = product.Description,
                 InternalCode = product.InternalCode, UnitPrice = product.SalePrice, Quantity = quantity }],

@@ -26,7 +26,6 @@ public sealed class TestApp : IAsyncDisposable
     }
 
     public string Folder { get; }
-    public string DatabasePath => Path.Combine(Folder, "pdv.db");
     public ServiceProvider Services { get; }
 
     public static async Task<TestApp> StartAsync(bool signIn = true, string? folder = null)
