@@ -101,6 +101,24 @@ public sealed class OutsideServersTests
     }
 
     [Fact]
+    public async Task Retry_emits_a_recent_sale_behind_more_than_200_older_sales_without_a_note()
+    {
+        await using var app = await TestApp.StartAsync();
+        var fiscal = app.Get<IFiscalService>();
+        await fiscal.SaveSettingsAsync(new NfceSettings { Enabled = true, Simulation = true });
+        await using (var db = await app.Get<IDbContextFactory<PdvDbContext>>().CreateDbContextAsync())
+        {
+            for (var i = 0; i < 201; i++)
+                db.Sales.Add(new Sale { SaleNumber = $"ANTIGA-{i}", SellerUserId = app.UserId, SoldAt = DateTimeOffset.Now.AddDays(-2), Status = SaleStatus.Finalized });
+            await db.SaveChangesAsync();
+        }
+        var sale = await SellAsync(app, 3.50m, 2, PaymentMethod.Cash, 7m);
+
+        Assert.Equal(1, await fiscal.RetryPendingAsync());
+        Assert.Equal(FiscalDocumentStatus.Authorized, (await fiscal.GetBySaleAsync(sale.Id))!.Status);
+    }
+
+    [Fact]
     public async Task Nfce_in_simulation_mode_needs_no_server()
     {
         await using var app = await TestApp.StartAsync();

@@ -207,14 +207,14 @@ public sealed class FocusNfeService : IFiscalService
                     .OrderBy(x => x.Id).Select(x => x.SaleId).Take(50).ToListAsync(ct);
                 var lastBefore = await LastSaleBeforeEnableAsync(db, ct);
                 var floor = _clock() - BackfillWindow;
-                // At most 200 sales without any document are read, oldest id first, and only those
-                // sold inside the 24h window are kept, capped at 50; older ones are never emitted
-                // here.
+                // At most 200 sales without any document are read, newest id first, so older sales
+                // left without a note cannot crowd out the recent ones; only those sold inside the
+                // 24h window are kept, oldest first, capped at 50; older ones are never emitted here.
                 var recent = await db.Sales.AsNoTracking()
                     .Where(s => s.Id > lastBefore && s.Status == SaleStatus.Finalized
                         && !db.FiscalDocuments.Any(f => f.SaleId == s.Id))
-                    .OrderBy(s => s.Id).Select(s => new { s.Id, s.SoldAt }).Take(200).ToListAsync(ct);
-                saleIds.AddRange(recent.Where(s => s.SoldAt >= floor).Select(s => s.Id).Take(50));
+                    .OrderByDescending(s => s.Id).Select(s => new { s.Id, s.SoldAt }).Take(200).ToListAsync(ct);
+                saleIds.AddRange(recent.Where(s => s.SoldAt >= floor).OrderBy(s => s.Id).Select(s => s.Id).Take(50));
             }
             var sent = 0;
             // Distinct because a sale id can appear in both lists.
